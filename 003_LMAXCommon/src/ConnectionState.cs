@@ -1,0 +1,9 @@
+namespace LMAX.Common
+{
+    public enum ConnectionState
+    {
+        Connected,
+        Disconnected,
+        ReConnecting,
+    }
+}

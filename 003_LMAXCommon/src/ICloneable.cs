@@ -1,0 +1,8 @@
+using System;
+namespace LMAX.Common
+{
+    public interface ICloneable<T> : ICloneable
+    {
+        T Clone();
+    }
+}

@@ -1,0 +1,9 @@
+using IxteTo.ActiveObject;
+
+namespace LMAX.Common
+{
+    public interface IProcessingCtx
+    {
+        void Async ( TVoidFunc _lamda );
+    }
+}

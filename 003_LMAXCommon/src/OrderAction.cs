@@ -1,0 +1,8 @@
+namespace LMAX.Common
+{
+    public enum OrderAction
+    {
+        Buy=1,
+        Sell=2,
+    }
+}

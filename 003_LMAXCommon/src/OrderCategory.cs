@@ -1,0 +1,9 @@
+namespace LMAX.Common
+{
+    public enum OrderCategory
+    {
+        Limit=3,
+        Market =1,
+        Stop =2,
+    };
+}

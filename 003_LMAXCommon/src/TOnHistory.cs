@@ -1,0 +1,4 @@
+namespace LMAX.Common
+{
+    public delegate void TOnHistory(byte[] data,bool _complete);
+}

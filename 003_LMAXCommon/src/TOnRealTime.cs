@@ -1,0 +1,4 @@
+namespace LMAX.Common
+{
+    public delegate void TOnRealTime(params RTTick[] data);
+}

@@ -1,0 +1,4 @@
+namespace LMAX.Common
+{
+    public delegate void TOnStatusLine(StatusLine data);
+}

@@ -1,0 +1,50 @@
+using LMAX.Common;
+using LMAX.Common.Utils;
+
+namespace LMAX.Server
+{
+    /// <summary>
+    /// Per-login server whose members forward to a ServerCoreImpl owned through reference counting.
+    /// </summary>
+    public sealed class Core : MarshalByRefObjectInfiniteLifeTime, ILMAXServer
+    {
+        private readonly ServerCoreImplSingleton m_impl = new ServerCoreImplSingleton();
+        private readonly CoreAccessor m_master;
+        private volatile bool disposed;
+
+        public IConnector Connection{ get { return Impl.Connection; } }
+        public ITrading Trading{ get { return Impl.Trading;} }
+        public ITradingData TradingData{ get { return Impl.TradingData; } }
+        public ISymbology Symbology{ get { return Impl.Symbology; } }
+        //
+        private ServerCoreImplSingleton.ServerCoreImpl Impl{ get { return m_impl.Impl; } }
+        //
+        public Core(CoreAccessor accessor, LoginParams _params)
+        {
+            m_master = accessor;
+            // Params must be set before Key is read, since Key is the cache key used for removal.
+            m_impl.Params = _params;
+        }
+        //
+        public string Key { get { return m_impl.Params.Hash; } }
+        //
+        public void AddRef()
+        {
+            m_impl.AddRef();
+        }
+        //
+        public void Dispose()
+        {
+            if (disposed) return;
+            // Release returns true only for the last reference; earlier Dispose calls leave the
+            // Core cached and usable.
+            if (m_impl.Release())
+            {
+                disposed = true;
+                // Removal goes through the accessor's lock so it cannot race a concurrent Server
+                // lookup.
+                m_master.remove(this);
+            }
+        }
+    }
+}
