@@ -10,13 +10,9 @@ using Com.Lmax.Api;
 using Com.Lmax.Api.OrderBook;
 using Com.Lmax.Api.Position;
 
-using ATPluginInterface;
-using ATPluginInterfaceHelper;
 using IxteTo.DataFeeds;
-using PathInfo;
 
 using LMAX.Common;
-using LMAX.Client;
 
 
 namespace LMAX.Common
@@ -438,7 +434,7 @@ namespace LMAX.Common
 
         public static void ReleaseComRef<T>(T _ptr)
         {
-            if ( !Object.ReferenceEquals(null, _ptr) )
+            if ( !Object.ReferenceEquals(null, _ptr) && Marshal.IsComObject(_ptr) )
             {
                 Marshal.ReleaseComObject(_ptr);
             }
@@ -446,7 +442,7 @@ namespace LMAX.Common
 
         public static void FinalReleaseComRef<T>(T _ptr)
         {
-            if ( !Object.ReferenceEquals(null, _ptr) )
+            if ( !Object.ReferenceEquals(null, _ptr) && Marshal.IsComObject(_ptr) )
             {
                 Marshal.FinalReleaseComObject(_ptr);
             }
@@ -454,7 +450,7 @@ namespace LMAX.Common
 
         public static void FinalReleaseComRef<T>(ref T _ptr)
         {
-            if ( !Object.ReferenceEquals(null, _ptr) )
+            if ( !Object.ReferenceEquals(null, _ptr) && Marshal.IsComObject(_ptr) )
             {
                 Marshal.FinalReleaseComObject(_ptr);
             }
@@ -692,7 +688,7 @@ namespace LMAX.Common
             return value;
         }
 
-        public static TValue GetOrInsert<TKey, TValue>(Dictionary<TKey, TValue> _dictionary, TKey _key, TValueCreator<TValue> _creator)
+        public static TValue GetOrInsert<TKey, TValue>(this Dictionary<TKey, TValue> _dictionary, TKey _key, TValueCreator<TValue> _creator)
         {
             TValue value;
             if ( !_dictionary.TryGetValue(_key, out value) )

@@ -5,5 +5,10 @@ namespace LMAX.Common
         Connected,
         Disconnected,
         ReConnecting,
+
+        Reconnecting = ReConnecting,
+        Connecting = ReConnecting,
+        Online = Connected,
+        Offline = Disconnected,
     }
 }

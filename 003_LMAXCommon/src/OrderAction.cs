@@ -4,5 +4,7 @@ namespace LMAX.Common
     {
         Buy=1,
         Sell=2,
+        BUY = Buy,
+        SELL = Sell,
     }
 }

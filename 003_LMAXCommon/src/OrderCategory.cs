@@ -5,5 +5,7 @@ namespace LMAX.Common
         Limit=3,
         Market =1,
         Stop =2,
+        LIMIT = Limit,
+        MARKET = Market,
     };
 }

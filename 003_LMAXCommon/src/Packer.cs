@@ -163,7 +163,7 @@ namespace LMAX.Common
             using ( MemoryStream _stream = new MemoryStream () )
             {
                 Serializer.Serialize ( _stream, _items );
-                return _stream.GetBuffer ();
+                return _stream.ToArray ();
             }
         }
 

@@ -1,0 +1,9 @@
+namespace LMAX.Common
+{
+    /// <summary>
+    /// account balances
+    /// </summary>
+    public interface IAccountBalance : ICollectionItems<AccountBalance>
+    {
+    }
+}

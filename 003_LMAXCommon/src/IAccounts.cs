@@ -1,0 +1,9 @@
+namespace LMAX.Common
+{
+    /// <summary>
+    /// trading accounts
+    /// </summary>
+    public interface IAccounts : ICollectionItems<Account>
+    {
+    }
+}

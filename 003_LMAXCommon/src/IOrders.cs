@@ -1,0 +1,9 @@
+namespace LMAX.Common
+{
+    /// <summary>
+    /// orders
+    /// </summary>
+    public interface IOrders : ICollectionItems<Order>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace LMAX.Common
+{
+    /// <summary>
+    /// open positions
+    /// </summary>
+    public interface IPositions : ICollectionItems<Position>
+    {
+    }
+}
