@@ -24,8 +24,8 @@ namespace LMAX.Common
     public sealed class MarketViewData : IEntity<MarketViewData>, ICloneable<MarketViewData>, ICloneable
     {
         readonly long m_instrument_id;
-        readonly decimal? m_bid;
-        readonly decimal? m_ask;
+        decimal? m_bid;
+        decimal? m_ask;
 
         public MarketViewData(long instrumentID, decimal? bid, decimal? ask)
         {
@@ -59,16 +59,16 @@ namespace LMAX.Common
         }
 
         /// <summary>
-        /// the row with the tick's side changed
+        /// changes the tick's side of this row, so ticks of one batch add up, and returns it
         /// </summary>
         public MarketViewData Update(RTTick tick)
         {
             switch (tick.Data.Field)
             {
-            case FieldType.BID: return new MarketViewData(m_instrument_id, tick.Data.Price, m_ask);
-            case FieldType.ASK: return new MarketViewData(m_instrument_id, m_bid, tick.Data.Price);
-            default: return this;
+            case FieldType.BID: m_bid = tick.Data.Price; break;
+            case FieldType.ASK: m_ask = tick.Data.Price; break;
             }
+            return this;
         }
 
         public int CompareTo(MarketViewData other)

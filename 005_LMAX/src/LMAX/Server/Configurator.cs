@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.Remoting;
 using LMAX.Common;
-using LMAX.Common.Utils;
+using static LMAX.Common.Utils;
 
 namespace LMAX.Server
 {
@@ -14,7 +14,7 @@ namespace LMAX.Server
             // A fresh GUID per call names the remoting application, so repeated configuration does
             // not collide.
             String accessor_uri = Guid.NewGuid().ToString();
-            FileInfo server_api_file_info = Utils.CreateClientCfgFile(String.Format(Resource.LMAXServer_dll, accessor_uri));
+            FileInfo server_api_file_info = LMAX.Common.Utils.CreateClientCfgFile(String.Format(Resource.LMAXServer_dll, accessor_uri));
             try
             {
                  /// <remarks>точка привязки конфигурирования</remarks>

@@ -1,5 +1,5 @@
 using LMAX.Common;
-using LMAX.Common.Utils;
+using static LMAX.Common.Utils;
 
 namespace LMAX.Server
 {

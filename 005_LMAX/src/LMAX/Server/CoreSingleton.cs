@@ -1,6 +1,6 @@
 using System;
 using LMAX.Common;
-using LMAX.Common.Utils;
+using static LMAX.Common.Utils;
 
 namespace LMAX.Server
 {

@@ -49,6 +49,9 @@ namespace LMAX.Server
         }
         private void _InstructionRejected(InstructionRejectedEvent _ev)
         {
+            // Session events are handled on the processing thread, after the queued add of the
+            // placed order they refer to.
+            m_ctx.Async(delegate {
             if (!OnRejected(_ev.InstructionId, _ev.InstrumentId, _ev.Reason))
             {
                 // These rejections for orders not in the list are expected and not logged.
@@ -56,6 +59,7 @@ namespace LMAX.Server
                 if (_ev.Reason == "NO_QUANTITY_TO_CANCEL") return;
                 Trace.TraceError(_ev.ToString());
             }
+            });
         }
         //
         private bool FindOrderByIntID(Int64 id, Int64 instrumentId, out Order _item)
@@ -85,15 +89,18 @@ namespace LMAX.Server
         //
         private void _OrderExecuted(Execution execution)
         {
+           m_ctx.Async(delegate {
            Order order = new Order(execution);
            erase_placed_order(order);
            _added(new Order[] { order });
            // Any cancelled quantity ends the order, so it is added then at once removed.
            if (0 < execution.CancelledQuantity) // out for trading ready orders...
                _removed(new Order[] { order });
+           });
         }
         private void _OrderChanged(global::Com.Lmax.Api.Order.Order order)
         {
+            m_ctx.Async(delegate {
             try
             {
                 Order new_order = new Order(order);
@@ -108,6 +115,7 @@ namespace LMAX.Server
                 // A bad update is logged and dropped so the session callback keeps running.
                 Trace.TraceError(ex.ToString());
             }
+            });
         }
         //
         protected override Order _update(Order entity)

@@ -78,9 +78,11 @@ namespace LMAX.Server
 				// An empty search string is passed so the whole instrument list is requested; the
 				// callback recursion fills the list before control returns here.
 				_request_instruments("", l);
-				// The whole list is added in one call and only then is the loaded flag set, so
-				// waiters never see a partly filled collection marked as loaded.
+				// The whole list is added in one call and the loaded flag is set by a job queued
+				// after it, so waiters never see a partly filled collection marked as loaded.
 				_added(l.ToArray());
+				m_ctx.Async(delegate
+				{
 				m_symbols_loaded = true;
 				// The handler field is read without the event lock; a handler attached during this
 				// check may not be called for this load.
@@ -88,6 +90,7 @@ namespace LMAX.Server
 				{
 					m_symbols_loaded_handlers(this, EventArgs.Empty);
 				}
+				});
 			}
 			catch (Exception ex)
 			{
