@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using DORSANIX.Common;
-using DORSANIX.Server.Proxy;
+using LMAX.Common;
+using LMAX.Server.Proxy;
 using IxteTo.ActiveObject;
 using IxteTo.DataFeeds;
 using FenraDorProxy.interop;
+using Packer = LMAX.Common.Packer;
 
-namespace DORSANIX.DataFeed
+namespace LMAX.DataFeed
 {
     
     public class FenraDorImpl : ItsSupplier, ItsSymbolListSupplier, ItsSupplierDOM, IDisposable, IFenraDorIniter
@@ -37,7 +38,7 @@ namespace DORSANIX.DataFeed
         /// <summary>
         /// this is local service implementation
         /// </summary>
-        protected DORSANIXServerProxy m_service = null;
+        protected LMAXServerProxy m_service = null;
 
         private readonly TransactionsPool m_transactions;
         private readonly ActiveObject m_call_backs;
@@ -176,7 +177,7 @@ namespace DORSANIX.DataFeed
                 {
                     m_transactions.AddTransaction(Id, new HistoryTransactionParams(_symbol, Utils.DFField2FieldType(_Field), _Resolution, from, to));
                 }
-                catch (DORSANIXException _ex)
+                catch (LMAXException _ex)
                 {
                     throw new COMException(_ex.Message, 0);
                 }
@@ -195,7 +196,7 @@ namespace DORSANIX.DataFeed
             {
                 _symbol = Symbology.GetByName(SymbolName);
             }
-            catch (DORSANIXException _ex)
+            catch (LMAXException _ex)
             {
                 throw new COMException(_ex.Message, 0);
             }
@@ -368,7 +369,7 @@ namespace DORSANIX.DataFeed
                 // the next access creates a new one.
                 if (null == m_service)
                 {
-                    m_service = new DORSANIXServerProxy();
+                    m_service = new LMAXServerProxy();
                 }
                 return m_service.Service;
             }
@@ -726,7 +727,7 @@ namespace DORSANIX.DataFeed
             #region overrides
             public override String ToString()
             {
-                return String.Format("{0}, From: {1}, To: {2}", base.ToString(), From, To);
+                return String.Format("{0}, From: {1}, To: {2}, Resolution: {3}", base.ToString(), From, To, Resolution);
             }
             public override ITransaction CreateTransaction(Int32 _id, FenraDorImpl _host)
             {
@@ -940,7 +941,7 @@ namespace DORSANIX.DataFeed
                     {
                         do_subscribe();
                     }
-                    catch (DORSANIXException _ex)
+                    catch (LMAXException _ex)
                     {
                         // A failed load completes every current subscriber with the error text
                         // instead of throwing to the caller; m_subscribed stays true, so it is not
@@ -1611,7 +1612,7 @@ namespace DORSANIX.DataFeed
                 {
                     trans.Subscribe();
                 }
-                catch (DORSANIXException _ex)
+                catch (LMAXException _ex)
                 {
                     Trace.TraceError(_ex.ToString());
                     // The transaction stays registered in both maps even when Subscribe fails, so
