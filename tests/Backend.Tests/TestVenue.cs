@@ -24,7 +24,7 @@ namespace Backend.Tests
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "instruments.csv"),
                 "# id,name,symbol,asset,currency,tick,contract size\n1,EUR/USD,EURUSD,CURRENCY,USD,0.00001,10000\n2,UK100,FTSE,INDEX,GBP,0.1,1\n");
-            File.WriteAllText(Path.Combine(folder, "accounts.csv"), "alice,secret,501,USD,10000\nbob,pw,502,USD,5000\ncarol,pw,503,USD,1000\n");
+            File.WriteAllText(Path.Combine(folder, "accounts.csv"), "alice,secret,501,USD,10000\nbob,pw,502,USD,5000\ncarol,pw,503,USD,1000\ndave,pw,504,USD,20000\n");
             var lines = new List<string>();
             decimal[][] uk = { new[] { 7600m, 7601m, 7599m, 7602m }, new[] { 7610m, 7612m, 7608m, 7611m } };
             for (int day = 0; day < 2; day++)

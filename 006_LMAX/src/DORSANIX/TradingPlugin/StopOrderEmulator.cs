@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using ATPluginInterfaceInterop;
 
-namespace DORSANIX.TradingPlugin
+namespace LMAX.TradingPlugin
 {
     /// <summary>
     /// Keeps pending stop orders per symbol and reports the MC_IDs that fire on each live tick; a
@@ -58,7 +58,7 @@ namespace DORSANIX.TradingPlugin
         /// <summary>
         /// Ticks for symbols with no pending stops yield an empty list, never null.
         /// </summary>
-        public List<int> OnRT(DORSANIX.Common.RTTick tick)
+        public List<int> OnRT(LMAX.Common.RTTick tick)
         {
             lock (m_symbols)
             {
@@ -77,7 +77,7 @@ namespace DORSANIX.TradingPlugin
 
         struct SStopInfo
         {
-            DORSANIX.Common.FieldType m_price_field;
+            LMAX.Common.FieldType m_price_field;
             decimal m_stop_price;
             int m_mc_id;
 
@@ -86,15 +86,15 @@ namespace DORSANIX.TradingPlugin
                 // A buy stop watches the bid and any other action watches the ask, so a tick of
                 // the other field never triggers the order.
                 if (order.Action == MTPA_OrdrActn.OA_BUY)
-                    m_price_field = DORSANIX.Common.FieldType.BID;
+                    m_price_field = LMAX.Common.FieldType.BID;
                 else
-                   m_price_field = DORSANIX.Common.FieldType.ASK;
+                   m_price_field = LMAX.Common.FieldType.ASK;
 
                 m_stop_price = (decimal)order.StopPrice;
                 m_mc_id = mc_id;
             }
 
-            public bool is_executed(DORSANIX.Common.RTTick tick)
+            public bool is_executed(LMAX.Common.RTTick tick)
             {
                 // The comparison is inclusive: a buy stop at 1.2000 fires on a bid of exactly
                 // 1.2000, a sell stop at 1.2000 fires on an ask of 1.2000 or lower.
@@ -102,11 +102,11 @@ namespace DORSANIX.TradingPlugin
                 {
                     switch (m_price_field)
                     {
-                        case DORSANIX.Common.FieldType.BID:
+                        case LMAX.Common.FieldType.BID:
                             if (tick.Data.Price >= m_stop_price)
                                 return true;
                             break;
-                        case DORSANIX.Common.FieldType.ASK:
+                        case LMAX.Common.FieldType.ASK:
                             if (tick.Data.Price <= m_stop_price)
                                 return true;
                             break;
@@ -141,7 +141,7 @@ namespace DORSANIX.TradingPlugin
                 }
             }
 
-            public List<int> OnRT(DORSANIX.Common.RTTick tick)
+            public List<int> OnRT(LMAX.Common.RTTick tick)
             {
                 var exec_orders = new List<int>();
 

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using ATPluginInterfaceInterop;
 
-namespace DORSANIX.TradingPlugin
+namespace LMAX.TradingPlugin
 {
     /// <summary>
     /// Static helpers that map broker instrument data onto the platform's symbol and price types.
@@ -37,7 +37,7 @@ namespace DORSANIX.TradingPlugin
         /// </summary>
         /// <param name="instr"></param>
         /// <returns></returns>
-        public static MTPA_MCSymbolInfo2 MTPA_MCSymbolInfo2FromInstrument(DORSANIX.Common.Instrument instr)
+        public static MTPA_MCSymbolInfo2 MTPA_MCSymbolInfo2FromInstrument(LMAX.Common.Instrument instr)
         {
             MTPA_MCSymbolInfo2 syminfo2 = new MTPA_MCSymbolInfo2();
             syminfo2.SymbolName = instr.Name;
@@ -66,17 +66,17 @@ namespace DORSANIX.TradingPlugin
         /// </summary>
         /// <param name="type"></param>
         /// <returns></returns>
-        public static MTPA_RTPriceType MCTickType(DORSANIX.Common.FieldType type)
+        public static MTPA_RTPriceType MCTickType(LMAX.Common.FieldType type)
         {
             // Only ask, bid and last have a platform counterpart; any other field throws rather
             // than mapping silently.
             switch (type)
             {
-                case DORSANIX.Common.FieldType.ASK:
+                case LMAX.Common.FieldType.ASK:
                     return MTPA_RTPriceType.MC_RT_ASK_TYPE;
-                case DORSANIX.Common.FieldType.BID:
+                case LMAX.Common.FieldType.BID:
                     return MTPA_RTPriceType.MC_RT_BID_TYPE;
-                case DORSANIX.Common.FieldType.LAST:
+                case LMAX.Common.FieldType.LAST:
                     return MTPA_RTPriceType.MC_RT_LAST_TYPE;
                 default:
                     throw new ArgumentOutOfRangeException("type");

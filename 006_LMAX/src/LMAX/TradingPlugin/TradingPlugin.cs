@@ -739,9 +739,9 @@ namespace LMAX.TradingPlugin
                 {
                     m_adviser.OnRealTime(BrokerSymbol(tick.InstrumentID), SymbolUtils.MCTickType(tick.Data.Field), tick.Data.Price);
                 }
-                // The getter creates a proxy when none exists, so this check passes whenever the
-                // proxy can be built.
-                if (null != Impl)
+                // Stops are emulated only while a proxy exists; a tick left over from a disconnect
+                // builds no new one.
+                if (null != m_impl)
                 {
                     m_Orders.OnRTTick(tick, Trading);
                 }
@@ -1065,7 +1065,7 @@ namespace LMAX.TradingPlugin
                     // A failed broker cancel is reported as rejected by default, carrying the
                     // broker error text.
                     var state = MTPA_OrdrsStatus.orsRejected;
-                    if (ao.BrokerID.Contains("0|"))
+                    if (ao.BrokerID.StartsWith("0|"))
                     {
                         //sended to OnOrders for add or old position excess was fixed. status must be ORS_ACTIVE
                         state = MTPA_OrdrsStatus.orsActive;
