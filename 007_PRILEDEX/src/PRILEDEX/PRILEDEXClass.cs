@@ -13,6 +13,25 @@ using OEC.API;
 using OEC.API.Bases;
 using OEC.Communications;
 using OEC.Data;
+// The class body spells the COM types of priledex4_interfaces.cs with OEC in place of TORLAFEN.
+using OECConnectParams = PRILEDEX.TORLAFENConnectParams;
+using OECContractType = PRILEDEX.TORLAFENContractType;
+using OECContractData = PRILEDEX.TORLAFENContractData;
+using OECHistoryRequestParams = PRILEDEX.TORLAFENHistoryRequestParams;
+using OECHistoryType = PRILEDEX.TORLAFENHistoryType;
+using OECOrderParams = PRILEDEX.TORLAFENOrderParams;
+using OECOrderCollParams = PRILEDEX.TORLAFENOrderCollParams;
+using OECOrderType = PRILEDEX.TORLAFENOrderType;
+using OECOrderTIF = PRILEDEX.TORLAFENOrderTIF;
+using OECOrderState = PRILEDEX.TORLAFENOrderState;
+using OECOrderBaseData = PRILEDEX.TORLAFENOrderBaseData;
+using OECOrderStateEvent = PRILEDEX.TORLAFENOrderStateEvent;
+using OECOrderFilledEvent = PRILEDEX.TORLAFENOrderFilledEvent;
+using OECAvgPositionChangedEvent = PRILEDEX.TORLAFENAvgPositionChangedEvent;
+using OECDataInfo = PRILEDEX.TORLAFENDataInfo;
+using OECTickData = PRILEDEX.TORLAFENTickData;
+using OECBarData = PRILEDEX.TORLAFENBarData;
+using OECReplayType = PRILEDEX.TORLAFENReplayType;
 
 #endregion
 
@@ -458,7 +477,7 @@ namespace PRILEDEX
             {
                 try
                 {
-                    this.OnPriceChangedEvent(this.m_RTData);
+                    this.OnPriceChangedEvent(this.m_RTData.Take(this.m_CurRTIndex).ToArray());
                 }
                 catch (Exception)
                 {
@@ -594,6 +613,7 @@ namespace PRILEDEX
                 this.Log("=============== CONNECT ERR: " + ex.Message);
                 oecClient1_OnDisconnected(true);
                 oecClient1 = null;
+                res = RES_FAIL;
             }
             return res;
         }
@@ -1264,7 +1284,7 @@ namespace PRILEDEX
 
                              Default=means there is not a special rule.
                  */
-                draft.Flags = OrderParams.m_AddParams.m_Flags;
+                draft.Flags = (OrderFlags)OrderParams.m_AddParams.m_Flags;
 
                 //Summary:
                 //     Order side.
@@ -1285,7 +1305,7 @@ namespace PRILEDEX
 
                 // Summary:
                 //     OECOrderType.
-                draft.Type = OrderParams.m_Type;
+                draft.Type = (OrderType)OrderParams.m_Type;
 
                 //IMPORTANT: this is not supported on TT server right now and never should be modified!!
                 draft.Start = OEC.API.Version.MinimumStart;
@@ -1326,7 +1346,7 @@ namespace PRILEDEX
                 //IMPORTANT: this is not supported on TT server right now and never should be modified!!
                 // Summary:
                 //     OECOrderType.
-                draft.Type = OrderParams.m_Type;
+                draft.Type = (OrderType)OrderParams.m_Type;
                 
                 //Summary:
                 //     Version price (this property is in effect only with new versions placing).
@@ -2199,7 +2219,7 @@ namespace PRILEDEX
             if (MinTick >= 1)
                 return (int)MinTick;
 
-            int ndigits = MinTick.ToString().Length - 2;
+            int ndigits = ((decimal)MinTick).ToString(System.Globalization.CultureInfo.InvariantCulture).Length - 2;
             return ndigits;
         }
 
@@ -2873,8 +2893,8 @@ namespace PRILEDEX
             OECOrderStateEvent ose = new OECOrderStateEvent();
             if (GetManualOrderBaseData(ref Order, null, ref ose.m_BaseData))
             {
-                ose.m_OrderState = NewOrderState;
-                ose.m_OldOrderState = OldOrderState;
+                ose.m_OrderState = ToOrderState(NewOrderState, Order);
+                ose.m_OldOrderState = ToOrderState(OldOrderState, Order);
                 ose.m_Text = "";
                 if (Order.States.Count > 0)
                     ose.m_Text = Order.States.Current.Comments;

@@ -177,7 +177,8 @@ public enum TORLAFENHistoryType
 {
 	TORLAFENTickHistory = 0x0,
 	TORLAFENMinuteHistory = 0x1,
-	TORLAFENDayHistory = 0x2
+	TORLAFENDayHistory = 0x2,
+	OECTickHistory = TORLAFENTickHistory, OECMinuteHistory = TORLAFENMinuteHistory, OECDayHistory = TORLAFENDayHistory
 };
 #endregion
 
@@ -220,7 +221,9 @@ public enum TORLAFENContractType
 	TORLAFENOptionContract = 0x2,
 	TORLAFENForexContract = 0x3,
 	TORLAFENEquityContract = 0x4,
-	TORLAFENIndexContract = 0x5
+	TORLAFENIndexContract = 0x5,
+	OECBaseContract = TORLAFENBaseContract, OECFutureContract = TORLAFENFutureContract, OECOptionContract = TORLAFENOptionContract,
+	OECForexContract = TORLAFENForexContract, OECEquityContract = TORLAFENEquityContract, OECIndexContract = TORLAFENIndexContract
 };
 #endregion
 
@@ -272,7 +275,8 @@ public enum TORLAFENReplayType
 	/// <summary>
 	/// All equals PnL | Orders, which is 1 | 2 = 3, so a client can test either bit on its own.
 	/// </summary>
-	TORLAFENReplayType_All = 0x3
+	TORLAFENReplayType_All = 0x3,
+	OECReplayType_PnL = TORLAFENReplayType_PnL, OECReplayType_Orders = TORLAFENReplayType_Orders, OECReplayType_All = TORLAFENReplayType_All
 };
 #endregion
 
@@ -306,7 +310,8 @@ public enum TORLAFENOrderState
 	TORLAFENOrderCompleted = 0x5,
 	TORLAFENOrderCancelled = 0x6,
 	TORLAFENOrderRejected = 0x7,
-	TORLAFENOrderUnknown = 0x8
+	TORLAFENOrderUnknown = 0x8,
+	OECOrderNone = TORLAFENOrderNone, OECOrderWorking = TORLAFENOrderWorking, OECOrderCancelled = TORLAFENOrderCancelled
 };
 #endregion
 
@@ -317,7 +322,8 @@ public enum TORLAFENOrderType
 	TORLAFENMarketOrder = 0x0,
 	TORLAFENLimitOrder = 0x1,
 	TORLAFENStopOrder = 0x2,
-	TORLAFENStopLimitOrder = 0x3
+	TORLAFENStopLimitOrder = 0x3,
+	OECMarketOrder = TORLAFENMarketOrder, OECStopOrder = TORLAFENStopOrder, OECStopLimitOrder = TORLAFENStopLimitOrder
 };
 #endregion
 
