@@ -108,7 +108,8 @@ namespace Com.Lmax.Api
     public static class Venue
     {
         /// <summary>
-        /// Logs in to the venue whose folder the URL names. The answer comes on a venue thread:
+        /// Logs in to the venue whose folder the URL names; demo and live logins are served alike.
+        /// The answer comes on a venue thread:
         /// a session, or a failure for a missing folder, an unknown user or a wrong password.
         /// </summary>
         public static void Login(string url, string userName, string password, ProductType productType, OnLogin onLogin, OnFailure onFailure)
@@ -129,7 +130,7 @@ namespace Com.Lmax.Api
                         if (null == account || account.Password != password)
                             failure = new FailureResponse("Login failed", "INVALID_CREDENTIALS");
                         else
-                            session = new VenueSession(data, account, productType);
+                            session = new VenueSession(data, account);
                     }
                 }
                 catch (Exception ex)

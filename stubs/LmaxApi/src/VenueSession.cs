@@ -40,7 +40,7 @@ namespace Com.Lmax.Api
         readonly Dictionary<long, Holding> m_holdings = new Dictionary<long, Holding>();
         readonly List<Order.Order> m_resting = new List<Order.Order>();
 
-        public VenueSession(VenueData _data, AccountRow _account, ProductType _type)
+        public VenueSession(VenueData _data, AccountRow _account)
         {
             m_data = _data;
             m_account = _account;
