@@ -186,7 +186,8 @@ namespace Backend.Tests
             using (var proxy = new LMAXServerProxy(Bob))
             {
                 ITradingData data = proxy.Service.TradingData;
-                Account account = Assert.Single(data.Accounts.Items);
+                Assert.True(TestVenue.WaitFor(() => 1 == data.Accounts.Items.Length));
+                Account account = data.Accounts.Items[0];
                 Assert.Equal(502, account.MyID);
                 Assert.Equal("USD", account.Currency);
                 string id = proxy.Service.Trading.PlaceOrder(new OrderPlaceParams(502, 1, OrderCategory.Market, OrderAction.Buy, 2));

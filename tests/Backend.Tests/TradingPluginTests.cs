@@ -152,6 +152,7 @@ namespace Backend.Tests
             TradingPlugin plugin = Connect(out host);
             plugin.RequestUpdates(MTPA_UpdatableItems.MTPA_ACOUNTS);
             plugin.RequestUpdates(MTPA_UpdatableItems.MTPA_POSITIONS);
+            Assert.True(Pump(() => 1 == plugin.Accounts.Length));
             Assert.Equal(new[] { "504" }, plugin.Accounts);
             Assert.Equal("504", plugin.get_Property(0, null, MTPA_TraderProperties.MTPA_CashAccountNumber));
             Assert.True(Pump(() => host.Accounts.Contains("504 Currency USD")));
