@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using Com.Lmax.Api;
 using FenraDorProxy.interop;
@@ -39,19 +38,6 @@ namespace Backend.Tests
             {
                 return Data.Where(d => d.Item1 == _id).SelectMany(d => BarsPack.Bytes2Bars<T>(d.Item2)).ToArray();
             }
-        }
-
-        static bool Pump(Func<bool> _condition)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(20);
-            while (!_condition())
-            {
-                if (DateTime.UtcNow > until)
-                    return false;
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-            return true;
         }
 
         static FenraDor Start(out HostSink _sink)
@@ -109,11 +95,11 @@ namespace Backend.Tests
             feed.AdviseConnectionsStatus(0, sink);
             feed.UnadviseConnectionsStatus(0, sink);
             Advise(feed, 1, "UK100", Resolution.ResolutionTick, 200, DateTime.UtcNow, DateTime.UtcNow.AddDays(1));
-            Assert.True(Pump(() => 0 < sink.Data.Count && sink.Log.Any(l => l.StartsWith("Process realtime transaction 1"))));
+            Assert.True(TestVenue.WaitFor(() => 0 < sink.Data.Count && sink.Log.Any(l => l.StartsWith("Process realtime transaction 1"))));
             feed.UnInitialize();
             int seen = sink.Data.Count;
             DateTime until = DateTime.UtcNow.AddSeconds(1);
-            Pump(() => DateTime.UtcNow > until);
+            TestVenue.WaitFor(() => DateTime.UtcNow > until);
             Assert.Equal(seen, sink.Data.Count);
         }
 
@@ -125,7 +111,7 @@ namespace Backend.Tests
             DateTime now = DateTime.UtcNow, to = now.AddDays(1);
             Advise(feed, 1, "UK100", Resolution.ResolutionTick, 200, now, to);
             Advise(feed, 2, "UK100", Resolution.ResolutionTick, 200, now, to);
-            Assert.True(Pump(() => 2 < sink.Of<STick>(1).Length && 2 < sink.Of<STick>(2).Length));
+            Assert.True(TestVenue.WaitFor(() => 2 < sink.Of<STick>(1).Length && 2 < sink.Of<STick>(2).Length));
             Assert.Contains(sink.Statuses, s => s[0] == 2 && s[1] == 1 && s[2] == 1);
             STick tick = sink.Of<STick>(1).Last();
             Assert.Equal(10, tick.Status);
@@ -134,13 +120,12 @@ namespace Backend.Tests
 
             feed.UnadviseTransaction(1);
             int first = sink.Of<STick>(1).Length, second = sink.Of<STick>(2).Length;
-            Assert.True(Pump(() => second + 2 < sink.Of<STick>(2).Length));
+            Assert.True(TestVenue.WaitFor(() => second + 2 < sink.Of<STick>(2).Length));
             Assert.Equal(first, sink.Of<STick>(1).Length);
             feed.UnadviseTransaction(2);
-            Pump(() => true);
             second = sink.Of<STick>(2).Length;
             DateTime until = DateTime.UtcNow.AddSeconds(1);
-            Pump(() => DateTime.UtcNow > until);
+            TestVenue.WaitFor(() => DateTime.UtcNow > until);
             Assert.Equal(second, sink.Of<STick>(2).Length);
             feed.UnInitialize();
         }
@@ -154,7 +139,7 @@ namespace Backend.Tests
             Advise(feed, 1, "UK100", Resolution.ResolutionTick, 200, from, to);
             Advise(feed, 2, "UK100", Resolution.ResolutionMinute, 200, from, to);
             Advise(feed, 3, "UK100", Resolution.ResolutionDay, 200, new DateTime(2024, 1, 1), new DateTime(2024, 1, 4));
-            Assert.True(Pump(() => sink.Completed.Contains(1) && sink.Completed.Contains(2) && sink.Completed.Contains(3)));
+            Assert.True(TestVenue.WaitFor(() => sink.Completed.Contains(1) && sink.Completed.Contains(2) && sink.Completed.Contains(3)));
             Assert.Contains(sink.Statuses, s => s[0] == 1 && s[1] == 0 && s[2] == 1);
             STick[] ticks = sink.Of<STick>(1);
             Assert.Equal(new[] { 7601.0, 7599.0, 7602.0, 7610.0, 7612.0, 7608.0 }, ticks.Select(t => t.Price));
@@ -175,7 +160,7 @@ namespace Backend.Tests
             HostSink sink;
             FenraDor feed = Start(out sink);
             Assert.Throws<COMException>(() => Advise(feed, 7, "NOPE", Resolution.ResolutionTick, 200, DateTime.UtcNow, DateTime.UtcNow.AddDays(1)));
-            Assert.True(Pump(() => sink.Statuses.Any(s => s[0] == 7 && s[1] == 1 && s[2] == 3)));
+            Assert.True(TestVenue.WaitFor(() => sink.Statuses.Any(s => s[0] == 7 && s[1] == 1 && s[2] == 3)));
             Assert.Throws<COMException>(() => feed.AdviseStatusLine(8, 0, 0, "NOPE", "", 0, 1, 1, 200, 0, "", "", ""));
             feed.UnInitialize();
         }
@@ -187,7 +172,7 @@ namespace Backend.Tests
             FenraDor feed = Start(out sink);
             feed.AdviseStatusLine(1, 0, 0, "UK100", "", 0, 1, 1, 200, 0, "", "", "");
             feed.SubscribeDOM(sink, new SDOMRequest { TransactionId = 2, SymbolName = "UK100" });
-            Assert.True(Pump(() => 2 < sink.Lines.Count && 2 < sink.Doms.Count));
+            Assert.True(TestVenue.WaitFor(() => 2 < sink.Lines.Count && 2 < sink.Doms.Count));
             object[,] line = sink.Lines.Last().Item2;
             Assert.Equal(StatusLineFields.DailyHigh, line[0, 2]);
             Assert.True((double)line[1, 3] <= (double)line[1, 5] && (double)line[1, 5] <= (double)line[1, 2]);

@@ -38,6 +38,9 @@ namespace Backend.Tests
             return folder;
         }
 
+        /// <summary>
+        /// waits up to 20 s for the condition, pumping messages: the plug-ins call back only then
+        /// </summary>
         public static bool WaitFor(Func<bool> _condition)
         {
             DateTime until = DateTime.UtcNow.AddSeconds(20);
@@ -45,7 +48,8 @@ namespace Backend.Tests
             {
                 if (DateTime.UtcNow > until)
                     return false;
-                Thread.Sleep(20);
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(10);
             }
             return true;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using ATPluginInterfaceInterop;
 using Com.Lmax.Api;
@@ -50,19 +49,6 @@ namespace Backend.Tests
             public OrderEvent[] Of(int _id) { return Orders.Where(o => o.Id == _id).ToArray(); }
         }
 
-        static bool Pump(Func<bool> _condition, double _seconds = 20)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(_seconds);
-            while (!_condition())
-            {
-                if (DateTime.UtcNow > until)
-                    return false;
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-            return true;
-        }
-
         static string Params { get { return Utils.AsString(new LoginParams(TestVenue.Url, "dave", "pw", ProductType.CFD_DEMO)); } }
 
         static TradingPlugin Connect(out TestHost _host, bool _orders = true)
@@ -97,7 +83,7 @@ namespace Backend.Tests
             plugin.Connection_ConnectionStateChanged(ConnectionState.Connected, ConnectionState.ReConnecting);
             plugin.Connection_ConnectionStateChanged(ConnectionState.ReConnecting, ConnectionState.Connected);
             plugin.Connection_ConnectionStateChanged(ConnectionState.Connected, ConnectionState.Disconnected);
-            Assert.True(Pump(() => 4 == host.States.Count));
+            Assert.True(TestVenue.WaitFor(() => 4 == host.States.Count));
             Assert.Equal(new[] { "csConnecting ", "csLoggedIn ", "csOffline " }, host.States.Skip(1));
             plugin.Disconnect();
             Assert.Equal("csOffline Disconnected from LMAX", host.States.Last());
@@ -107,7 +93,7 @@ namespace Backend.Tests
             var failing = new TradingPlugin();
             failing.Initialize(host);
             Assert.Throws<LMAXException>(() => failing.Connect(Utils.AsString(new LoginParams(TestVenue.Url, "dave", "wrong", ProductType.CFD_DEMO))));
-            Assert.True(Pump(() => 0 < host.Messages.Count));
+            Assert.True(TestVenue.WaitFor(() => 0 < host.Messages.Count));
             failing.Uninitialize();
         }
 
@@ -152,18 +138,18 @@ namespace Backend.Tests
             TradingPlugin plugin = Connect(out host);
             plugin.RequestUpdates(MTPA_UpdatableItems.MTPA_ACOUNTS);
             plugin.RequestUpdates(MTPA_UpdatableItems.MTPA_POSITIONS);
-            Assert.True(Pump(() => 1 == plugin.Accounts.Length));
+            Assert.True(TestVenue.WaitFor(() => 1 == plugin.Accounts.Length));
             Assert.Equal(new[] { "504" }, plugin.Accounts);
             Assert.Equal("504", plugin.get_Property(0, null, MTPA_TraderProperties.MTPA_CashAccountNumber));
-            Assert.True(Pump(() => host.Accounts.Contains("504 Currency USD")));
+            Assert.True(TestVenue.WaitFor(() => host.Accounts.Contains("504 Currency USD")));
 
             int id = Place(plugin, "EUR/USD", MTPA_OrdrActn.MTPA_OrdrActnBuy, 2, MTPA_OrdrCtgry.MTPA_OrdrCtgryMarket);
-            Assert.True(Pump(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.MTPA_OrdrsStatusComplete)));
+            Assert.True(TestVenue.WaitFor(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.MTPA_OrdrsStatusComplete)));
             OrderEvent fill = host.Of(id).Last();
             Assert.Equal(new object[] { 2, 1.1002, "EUR/USD" }, new object[] { fill.Filled, Math.Round(fill.Price, 6), fill.Symbol });
-            Assert.True(Pump(() => host.Positions.Contains("EUR/USD 504 posQty 2 USD") && host.Positions.Contains("EUR/USD 504 posOpenPL -4 USD")));
+            Assert.True(TestVenue.WaitFor(() => host.Positions.Contains("EUR/USD 504 posQty 2 USD") && host.Positions.Contains("EUR/USD 504 posOpenPL -4 USD")));
             Assert.Contains(host.Positions, p => p.StartsWith("EUR/USD 504 posAvgPrice 1.1002"));
-            Assert.True(Pump(() => host.Accounts.Contains("504 aatFloatingPL -4") && host.Accounts.Contains("504 aatCashBalance 20000")));
+            Assert.True(TestVenue.WaitFor(() => host.Accounts.Contains("504 aatFloatingPL -4") && host.Accounts.Contains("504 aatCashBalance 20000")));
             Stop(plugin);
         }
 
@@ -174,21 +160,21 @@ namespace Backend.Tests
             TradingPlugin plugin = Connect(out host, false);
             int id = Place(plugin, "EUR/USD", MTPA_OrdrActn.MTPA_OrdrActnBuy, 1, MTPA_OrdrCtgry.MTPA_OrdrCtgryLimit, 1.0);
             DateTime until = DateTime.UtcNow.AddSeconds(1);
-            Pump(() => DateTime.UtcNow > until);
+            TestVenue.WaitFor(() => DateTime.UtcNow > until);
             Assert.Empty(host.Orders);
             plugin.RequestUpdates(MTPA_UpdatableItems.MTPA_ORDERS);
-            Assert.True(Pump(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsActive)));
+            Assert.True(TestVenue.WaitFor(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsActive)));
             Assert.Equal(1.0, host.Of(id).Last().Order.LimitPrice);
 
             plugin.CancelOrder(0, 999);
             plugin.CancelOrder(0, id);
-            Assert.True(Pump(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsCanceled)));
+            Assert.True(TestVenue.WaitFor(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsCanceled)));
             Assert.Empty(host.Of(999));
 
             int bad = Place(plugin, "EUR/USD", MTPA_OrdrActn.MTPA_OrdrActnBuy, 1, MTPA_OrdrCtgry.MTPA_OrdrCtgryMarket, 0, "not-a-number");
-            Assert.True(Pump(() => host.Of(bad).Any(o => o.Status == MTPA_OrdrsStatus.orsRejected)));
+            Assert.True(TestVenue.WaitFor(() => host.Of(bad).Any(o => o.Status == MTPA_OrdrsStatus.orsRejected)));
             int unknown = Place(plugin, "NOPE", MTPA_OrdrActn.MTPA_OrdrActnBuy, 1, MTPA_OrdrCtgry.MTPA_OrdrCtgryMarket);
-            Assert.True(Pump(() => host.Of(unknown).Any(o => o.Status == MTPA_OrdrsStatus.orsRejected)));
+            Assert.True(TestVenue.WaitFor(() => host.Of(unknown).Any(o => o.Status == MTPA_OrdrsStatus.orsRejected)));
             Stop(plugin);
         }
 
@@ -198,17 +184,17 @@ namespace Backend.Tests
             TestHost host;
             TradingPlugin plugin = Connect(out host);
             int id = Place(plugin, "EUR/USD", MTPA_OrdrActn.MTPA_OrdrActnBuy, 1, MTPA_OrdrCtgry.MTPA_OrdrCtgryLimit, 1.0);
-            Assert.True(Pump(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsActive)));
+            Assert.True(TestVenue.WaitFor(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsActive)));
             string first = host.Of(id).Last().Broker;
             plugin.ModifyOrder(0, id, "EUR/USD", "504", null,
                                new MTPA_SOrder3 { Action = MTPA_OrdrActn.MTPA_OrdrActnBuy, Quantity = 2, Category = MTPA_OrdrCtgry.MTPA_OrdrCtgryLimit, LimitPrice = 1.05, StopPrice = 1.05 },
                                MTPA_ModifiableOrderFields.ofQuantity | MTPA_ModifiableOrderFields.ofPrice);
-            Assert.True(Pump(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsActive && o.Broker != first)));
+            Assert.True(TestVenue.WaitFor(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsActive && o.Broker != first)));
             OrderEvent replaced = host.Of(id).Last();
             Assert.Equal(new object[] { 2, 1.05 }, new object[] { replaced.Order.Quantity, replaced.Order.LimitPrice });
             Assert.Contains(host.Of(id), o => o.Status == MTPA_OrdrsStatus.MTPA_OrdrsStatusPending);
             plugin.CancelOrder(0, id);
-            Assert.True(Pump(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsCanceled)));
+            Assert.True(TestVenue.WaitFor(() => host.Of(id).Any(o => o.Status == MTPA_OrdrsStatus.orsCanceled)));
             Stop(plugin);
         }
 
@@ -226,10 +212,10 @@ namespace Backend.Tests
             Assert.Equal(new object[] { 2, 7595.0, never.ToString() }, new object[] { edited.Order.Quantity, edited.Order.StopPrice, edited.Broker });
 
             int buy = Place(plugin, "UK100", MTPA_OrdrActn.MTPA_OrdrActnBuy, 1, MTPA_OrdrCtgry.MTPA_OrdrCtgryStop, 7609);
-            Assert.True(Pump(() => host.Of(buy).Any(o => o.Status == MTPA_OrdrsStatus.MTPA_OrdrsStatusComplete)));
+            Assert.True(TestVenue.WaitFor(() => host.Of(buy).Any(o => o.Status == MTPA_OrdrsStatus.MTPA_OrdrsStatusComplete)));
             Assert.Contains(host.Of(buy).Last().Price, new[] { 7611.0, 7612.0, 7613.0 });
             DateTime until = DateTime.UtcNow.AddSeconds(2);
-            Pump(() => DateTime.UtcNow > until);
+            TestVenue.WaitFor(() => DateTime.UtcNow > until);
             Assert.DoesNotContain(host.Of(never), o => MTPA_OrdrsStatus.MTPA_OrdrsStatusComplete == o.Status || 0 < o.Filled);
             plugin.CancelOrder(0, never);
             Assert.Equal(MTPA_OrdrsStatus.orsCanceled, host.Of(never).Last().Status);
@@ -242,7 +228,7 @@ namespace Backend.Tests
             TestHost host;
             TradingPlugin plugin = Connect(out host, false);
             plugin.SubscribeToRT("UK100");
-            Assert.True(Pump(() => host.Prices.Any(p => p.StartsWith("UK100 MC_RT_BID_TYPE")) && host.Prices.Any(p => p.StartsWith("UK100 MC_RT_ASK_TYPE"))));
+            Assert.True(TestVenue.WaitFor(() => host.Prices.Any(p => p.StartsWith("UK100 MC_RT_BID_TYPE")) && host.Prices.Any(p => p.StartsWith("UK100 MC_RT_ASK_TYPE"))));
             plugin.UnsubscribeFromRT("UK100");
             MTPA_MCSymbolInfo2 eur = plugin.get_MCSymbolInfo("EUR/USD");
             Assert.Equal(new object[] { "EUR/USD", "EURUSD", MTPA_MCSymbolCategories.MC_SYM_FX, 10000.0, 1, 0.00001 },
