@@ -13,6 +13,8 @@ namespace LMAX.Common
         int m_mp;
         double m_avg_price;
         double m_open_pl;
+        decimal? m_bid;
+        decimal? m_ask;
 
         public Position(Instrument instrument, long accountId, int qty, double avgPrice, double? openPL)
         {
@@ -33,12 +35,14 @@ namespace LMAX.Common
         public string ID { get { return string.Format("{0}|{1}", m_account_id, InstrumentID); } }
 
         /// <summary>
-        /// takes quantity and average price of the newer position into this one
+        /// takes quantity and average price of the newer position into this one and revalues it at the
+        /// last prices it has
         /// </summary>
         public Position Merge(Position _new)
         {
             m_mp = _new.m_mp;
             m_avg_price = _new.m_avg_price;
+            OnRT(m_bid, m_ask);
             return this;
         }
 
@@ -48,6 +52,8 @@ namespace LMAX.Common
         /// <returns>True if the P/L changed</returns>
         public bool OnRT(decimal? bid, decimal? ask)
         {
+            m_bid = bid;
+            m_ask = ask;
             decimal? price = 0 < m_mp ? bid : ask;
             if (null == price)
                 return false;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using System.Windows.Forms;
 using IxteTo.ActiveObject;
 using Xunit;
 
@@ -9,16 +8,6 @@ namespace Backend.Tests
 {
     public class ActiveObjectTests
     {
-        static void Pump(Func<bool> done)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(10);
-            while (!done() && DateTime.UtcNow < until)
-            {
-                Application.DoEvents();
-                Thread.Sleep(5);
-            }
-        }
-
         [Fact]
         public void OnThread_DoAsync_RunsQueuedDelegatesInOrderOnItsOwnThread()
         {
@@ -61,7 +50,7 @@ namespace Backend.Tests
                 for (int i = 0; i < 3; i++)
                     ao.DoAsync(() => threads.Add(Thread.CurrentThread.ManagedThreadId));
                 Assert.Empty(threads);
-                Pump(() => threads.Count == 3);
+                Assert.True(TestVenue.WaitFor(() => threads.Count == 3));
                 Assert.Equal(new[] { Thread.CurrentThread.ManagedThreadId, Thread.CurrentThread.ManagedThreadId, Thread.CurrentThread.ManagedThreadId }, threads);
                 // a sync call from the creating thread runs inline instead of waiting for the pump
                 Assert.Equal("inline", ao.DoSync(() => "inline", 1000));

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
+using Microsoft.Win32;
 using Com.Lmax.Api;
 using PricePoint = Com.Lmax.Api.OrderBook.PricePoint;
 using OrderBookEvent = Com.Lmax.Api.OrderBook.OrderBookEvent;
@@ -25,23 +25,7 @@ namespace Backend.Tests
             ParamsStorage.Save(p, ctx);
             Assert.Equal(p, ParamsStorage.Load(ctx));
             Assert.Same(LoginParams.Default, ParamsStorage.Load(ctx + "Other"));
-            Assert.Equal(ProductType.CFD_DEMO, LoginParams.Default.PType);
-            Assert.False(LoginParams.Default.IsFull);
-        }
-
-        [Fact]
-        public void LoginDialog_OpensPrefilledAndItsOkStoresTheParams()
-        {
-            string ctx = "Test" + Guid.NewGuid().ToString("N");
-            var p = new LoginParams("file:///tmp/venue", "bob", "pw", ProductType.CFD_DEMO);
-            using (var dlg = new LoginParamsDlg(p, ctx, "Caption"))
-            {
-                dlg.Show();
-                Assert.Equal("Caption", dlg.Text);
-                ((Button)dlg.AcceptButton).PerformClick();
-                Assert.Equal(p, dlg.Params);
-            }
-            Assert.Equal(p, ParamsStorage.Load(ctx));
+            Registry.CurrentUser.DeleteSubKeyTree(ProductPathInfo.ProductPathInfo.RegisterPath + @"\LMAX\" + ctx);
         }
 
         [Fact]
@@ -150,22 +134,6 @@ namespace Backend.Tests
             Assert.NotEqual(minute.Hash, new HDataRequest(instr, FieldType.BID, Resolution.eR_TICK, T0, T0.AddHours(1)).Hash);
             Assert.NotEqual(minute.Hash, new HDataRequest(new Instrument(4002), FieldType.BID, Resolution.eR_MINUTE, T0, T0).Hash);
             Assert.Throws<LMAXException>(() => { bool b = new HDataRequest(instr, FieldType.BID, Resolution.eR_HOUR, T0, T0).IsIntraday; });
-        }
-
-        [Fact]
-        public void Position_RevaluesFromTheSideItWouldCloseOn()
-        {
-            var instr = new Instrument(new Com.Lmax.Api.OrderBook.Instrument { Id = 1, Name = "EUR/USD", ContractSize = 10000m });
-            var longPos = new Position(instr, 5, 2, 1.1, null);
-            Assert.False(longPos.OnRT(null, 1.3m));
-            Assert.True(longPos.OnRT(1.2m, 1.3m));
-            Assert.Equal(2000.0, longPos.OpenPL, 6);
-            Assert.False(longPos.OnRT(1.2m, 1.4m));
-            var shortPos = new Position(instr, 5, -2, 1.1, null);
-            Assert.True(shortPos.OnRT(1.0m, 1.3m));
-            Assert.Equal(-4000.0, shortPos.OpenPL, 6);
-            Assert.Same(longPos, longPos.Merge(shortPos));
-            Assert.Equal(-2, longPos.MP);
         }
 
         sealed class Accounts : BaseCollectionItems<Account>

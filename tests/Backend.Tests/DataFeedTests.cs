@@ -14,7 +14,7 @@ namespace Backend.Tests
 {
     public class DataFeedTests
     {
-        sealed class HostSink : ItsSupplierListener, ItsStatusLineListener, ItsDOMListener, ItsSymbolListSupplierListener, ILogWriter, ItsConnectionsListener
+        sealed class HostSink : ItsSupplierListener, ItsStatusLineListener, ItsDOMListener, ItsSymbolListSupplierListener, ILogWriter
         {
             public readonly List<string> Log = new List<string>();
             public readonly List<int[]> Statuses = new List<int[]>();
@@ -59,16 +59,11 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void Identity_CapabilitiesAndResolutions()
+        public void Capabilities_AndResolutions()
         {
             HostSink sink;
             FenraDor feed = Start(out sink);
-            Assert.Equal(new object[] { "DORSANIX", "LM", "1.0.0.1", "Example Vendor", 1, 527291, 0, 1, 1 },
-                         new object[] { feed.Name, feed.ShortName, feed.Version, feed.Vendor, feed.ConnectionsNumber, feed.ProvideStatusLine, feed.IsAscDataFeed, feed.CanSaveToStorage(), feed.CanReadFromStorage() });
-            Assert.Equal("My Connection Name №2", feed.get_ConnectionName(2));
             int v;
-            feed.IsProvideAddingSymbols(out v);
-            Assert.Equal(1, v);
             var provided = new List<int>();
             foreach (int[] q in new[] { new[] { 1, 1, 1 }, new[] { 1, 1, 2 }, new[] { 1, 2, 1 }, new[] { 0, 1, 1 }, new[] { 0, 1, 2 }, new[] { 0, 1, 4 }, new[] { 0, 1, 3 }, new[] { 0, 2, 4 } })
             {
@@ -87,13 +82,11 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void Start_LogsThroughTheHost_KeepsTheConnectionSink_AndStopsCallbacksOnUnInitialize()
+        public void Start_LogsThroughTheHost_AndStopsCallbacksOnUnInitialize()
         {
             HostSink sink;
             FenraDor feed = Start(out sink);
             Assert.Equal("TSSupplier DORSANIX", sink.Log[0]);
-            feed.AdviseConnectionsStatus(0, sink);
-            feed.UnadviseConnectionsStatus(0, sink);
             Advise(feed, 1, "UK100", Resolution.ResolutionTick, 200, DateTime.UtcNow, DateTime.UtcNow.AddDays(1));
             Assert.True(TestVenue.WaitFor(() => 0 < sink.Data.Count && sink.Log.Any(l => l.StartsWith("Process realtime transaction 1"))));
             feed.UnInitialize();

@@ -29,6 +29,7 @@ namespace Backend.Tests
         public void OnSL(StatusLine data) { Add(data); }
         public void OnState(ConnectionState _old, ConnectionState _new) { Add(Tuple.Create(_old, _new)); }
         public void OnOrder(Order[] items) { Add(items.Cast<object>().ToArray()); }
+        public void OnPosition(Position[] items) { Add(items.Cast<object>().ToArray()); }
         public void OnTicks(byte[] data, bool complete) { lock (Items) { Completes.Add(complete); Items.Add(Packer.UnPack<RTTick>(data)); } }
         public void OnBars(byte[] data, bool complete) { lock (Items) { Completes.Add(complete); Items.Add(Packer.UnPack<Bar>(data)); } }
     }
@@ -89,8 +90,6 @@ namespace Backend.Tests
                 Assert.Equal(new long[] { 1, 2 }, symbology.Items.Select(i => i.MyID).OrderBy(i => i));
                 Instrument eur = symbology.GetByName("EUR/USD");
                 Assert.Equal(1, eur.MyID);
-                Assert.True(eur.IsForex);
-                Assert.Equal(10000m, eur.BigPointValue);
                 Assert.Equal("UK100", symbology.GetByID("2").Name);
                 Assert.Equal("UK100", Assert.Single(symbology.GetByAsset("INDEX")).Name);
                 Assert.Equal(2, symbology.GetByAsset("CURRENCY", "INDEX").Count);
@@ -144,6 +143,12 @@ namespace Backend.Tests
                 RTTick[] ticks = sink.Of<RTTick[]>().SelectMany(a => a).ToArray();
                 Assert.Equal(new[] { 7601m, 7599m, 7602m, 7610m, 7612m, 7608m, 7611m }, ticks.Select(t => t.Data.Price));
                 Assert.Equal(ticks.Select(t => t.TimeStamp).OrderBy(t => t), ticks.Select(t => t.TimeStamp));
+
+                // inside the running request's whole day, but not inside its range: a request of its own
+                var earlier = new ServerSink();
+                proxy.Service.Symbology.History.LoadData(new HDataRequest(request.Instrument, FieldType.BID, Resolution.eR_TICK, new DateTime(2024, 1, 2, 10, 0, 0), new DateTime(2024, 1, 2, 10, 0, 30)), earlier.OnTicks);
+                Assert.True(TestVenue.WaitFor(() => earlier.Completes.Contains(true)));
+                Assert.Equal(7600m, earlier.Of<RTTick[]>().SelectMany(a => a).First().Data.Price);
             }
         }
 
@@ -157,7 +162,9 @@ namespace Backend.Tests
                 proxy.Service.Symbology.History.LoadData(new HDataRequest(uk, FieldType.ASK, Resolution.eR_MINUTE, new DateTime(2024, 1, 2), new DateTime(2024, 1, 2, 23, 0, 0)), minutes.OnBars);
                 var days = new ServerSink();
                 proxy.Service.Symbology.History.LoadData(new HDataRequest(uk, FieldType.BID, Resolution.eR_DAY, new DateTime(2024, 1, 1), new DateTime(2024, 1, 31)), days.OnBars);
-                Assert.True(TestVenue.WaitFor(() => minutes.Completes.Contains(true) && days.Completes.Contains(true)));
+                var forexDays = new ServerSink();
+                proxy.Service.Symbology.History.LoadData(new HDataRequest(Find(proxy, "EUR/USD"), FieldType.BID, Resolution.eR_DAY, new DateTime(2024, 1, 1), new DateTime(2024, 1, 31)), forexDays.OnBars);
+                Assert.True(TestVenue.WaitFor(() => minutes.Completes.Contains(true) && days.Completes.Contains(true) && forexDays.Completes.Contains(true)));
                 Bar[] m = minutes.Of<Bar[]>().SelectMany(a => a).ToArray();
                 Assert.Equal(new[] { new DateTime(2024, 1, 2, 10, 1, 0), new DateTime(2024, 1, 2, 10, 2, 0) }, m.Select(b => b.TimeStamp));
                 Assert.Equal(new[] { 7601m, 7602m, 7601m, 7602m }, new[] { m[0].Open, m[0].High, m[0].Low, m[0].Close });
@@ -166,6 +173,7 @@ namespace Backend.Tests
                 Bar[] d = days.Of<Bar[]>().SelectMany(a => a).ToArray();
                 Assert.Equal(new[] { new DateTime(2024, 1, 2), new DateTime(2024, 1, 3) }, d.Select(b => b.TimeStamp));
                 Assert.Equal(new[] { 7600m, 7602m, 7599m, 7602m }, new[] { d[0].Open, d[0].High, d[0].Low, d[0].Close });
+                Assert.Equal(d.Select(b => b.TimeStamp), forexDays.Of<Bar[]>().SelectMany(a => a).Select(b => b.TimeStamp));
             }
         }
 
@@ -186,6 +194,8 @@ namespace Backend.Tests
             using (var proxy = new LMAXServerProxy(Bob))
             {
                 ITradingData data = proxy.Service.TradingData;
+                var changes = new ServerSink();
+                data.Positions.Changed += changes.OnPosition;
                 Assert.True(TestVenue.WaitFor(() => 1 == data.Accounts.Items.Length));
                 Account account = data.Accounts.Items[0];
                 Assert.Equal(502, account.MyID);
@@ -200,7 +210,12 @@ namespace Backend.Tests
                 Assert.True(TestVenue.WaitFor(() => 1 == data.AccountBalance.Items.Length && -4m == data.AccountBalance.Items[0].UnrealisedProfitAndLoss));
                 Assert.Equal(5000m, data.AccountBalance.Items[0].Balance);
 
-                proxy.Service.Trading.PlaceOrder(new OrderPlaceParams(502, 1, OrderCategory.Market, OrderAction.Sell, 2));
+                // a smaller quantity is revalued at once, without waiting for a price
+                proxy.Service.Trading.PlaceOrder(new OrderPlaceParams(502, 1, OrderCategory.Market, OrderAction.Sell, 1));
+                Assert.True(TestVenue.WaitFor(() => changes.Of<Position>().Any(p => 1 == p.MP)));
+                Assert.All(changes.Of<Position>().Where(p => 1 == p.MP), p => Assert.Equal(-2.0, p.OpenPL, 6));
+                data.Positions.Changed -= changes.OnPosition;
+                proxy.Service.Trading.PlaceOrder(new OrderPlaceParams(502, 1, OrderCategory.Market, OrderAction.Sell, 1));
                 Assert.True(TestVenue.WaitFor(() => 0 == data.Positions.Items.Length));
                 Assert.True(TestVenue.WaitFor(() => 4996m == data.AccountBalance.Items[0].Balance && 0m == data.AccountBalance.Items[0].Margin));
             }

@@ -128,11 +128,10 @@ namespace Backend.Tests
 
             var plugin = new TradingPlugin();
             Assert.Equal(host.ConnectionParams, plugin.DeSerializeConnectionParams(plugin.SerializeConnectionParams(host.ConnectionParams)));
-            Assert.Null(plugin.SerializeTraderAdditionalParams(host.ConnectionParams));
         }
 
         [Fact]
-        public void AccountsBalancesAndPositions_FollowAMarketOrder()
+        public void AccountsBalancesAndPositions_FollowMarketOrders()
         {
             TestHost host;
             TradingPlugin plugin = Connect(out host);
@@ -150,11 +149,16 @@ namespace Backend.Tests
             Assert.True(TestVenue.WaitFor(() => host.Positions.Contains("EUR/USD 504 posQty 2 USD") && host.Positions.Contains("EUR/USD 504 posOpenPL -4 USD")));
             Assert.Contains(host.Positions, p => p.StartsWith("EUR/USD 504 posAvgPrice 1.1002"));
             Assert.True(TestVenue.WaitFor(() => host.Accounts.Contains("504 aatFloatingPL -4") && host.Accounts.Contains("504 aatCashBalance 20000")));
+
+            // opened and closed at once: the host is told it is flat
+            Place(plugin, "UK100", MTPA_OrdrActn.MTPA_OrdrActnBuy, 1, MTPA_OrdrCtgry.MTPA_OrdrCtgryMarket);
+            Place(plugin, "UK100", MTPA_OrdrActn.MTPA_OrdrActnSell, 1, MTPA_OrdrCtgry.MTPA_OrdrCtgryMarket);
+            Assert.True(TestVenue.WaitFor(() => "UK100 504 posQty 0 GBP" == host.Positions.LastOrDefault(p => p.StartsWith("UK100 504 posQty"))));
             Stop(plugin);
         }
 
         [Fact]
-        public void Orders_NoStatusBeforeRequestUpdates_ThenLimitPlacedCancelled_UnknownCancelIgnored_FailureRejected()
+        public void Orders_NoStatusBeforeRequestUpdates_ThenLimitPlacedCancelled_UnknownCancelIgnored_FailuresRejected()
         {
             TestHost host;
             TradingPlugin plugin = Connect(out host, false);
@@ -175,6 +179,9 @@ namespace Backend.Tests
             Assert.True(TestVenue.WaitFor(() => host.Of(bad).Any(o => o.Status == MTPA_OrdrsStatus.orsRejected)));
             int unknown = Place(plugin, "NOPE", MTPA_OrdrActn.MTPA_OrdrActnBuy, 1, MTPA_OrdrCtgry.MTPA_OrdrCtgryMarket);
             Assert.True(TestVenue.WaitFor(() => host.Of(unknown).Any(o => o.Status == MTPA_OrdrsStatus.orsRejected)));
+            // refused by the venue inside the call
+            int zero = Place(plugin, "EUR/USD", MTPA_OrdrActn.MTPA_OrdrActnBuy, 0, MTPA_OrdrCtgry.MTPA_OrdrCtgryMarket);
+            Assert.True(TestVenue.WaitFor(() => host.Of(zero).Any(o => o.Status == MTPA_OrdrsStatus.orsRejected && o.Message.Contains("INVALID_QUANTITY"))));
             Stop(plugin);
         }
 

@@ -178,7 +178,9 @@ public enum TORLAFENHistoryType
 	TORLAFENTickHistory = 0x0,
 	TORLAFENMinuteHistory = 0x1,
 	TORLAFENDayHistory = 0x2,
-	OECTickHistory = TORLAFENTickHistory, OECMinuteHistory = TORLAFENMinuteHistory, OECDayHistory = TORLAFENDayHistory
+	OECTickHistory = TORLAFENTickHistory,
+	OECMinuteHistory = TORLAFENMinuteHistory,
+	OECDayHistory = TORLAFENDayHistory
 };
 #endregion
 
@@ -222,8 +224,12 @@ public enum TORLAFENContractType
 	TORLAFENForexContract = 0x3,
 	TORLAFENEquityContract = 0x4,
 	TORLAFENIndexContract = 0x5,
-	OECBaseContract = TORLAFENBaseContract, OECFutureContract = TORLAFENFutureContract, OECOptionContract = TORLAFENOptionContract,
-	OECForexContract = TORLAFENForexContract, OECEquityContract = TORLAFENEquityContract, OECIndexContract = TORLAFENIndexContract
+	OECBaseContract = TORLAFENBaseContract,
+	OECFutureContract = TORLAFENFutureContract,
+	OECOptionContract = TORLAFENOptionContract,
+	OECForexContract = TORLAFENForexContract,
+	OECEquityContract = TORLAFENEquityContract,
+	OECIndexContract = TORLAFENIndexContract
 };
 #endregion
 
@@ -276,7 +282,9 @@ public enum TORLAFENReplayType
 	/// All equals PnL | Orders, which is 1 | 2 = 3, so a client can test either bit on its own.
 	/// </summary>
 	TORLAFENReplayType_All = 0x3,
-	OECReplayType_PnL = TORLAFENReplayType_PnL, OECReplayType_Orders = TORLAFENReplayType_Orders, OECReplayType_All = TORLAFENReplayType_All
+	OECReplayType_PnL = TORLAFENReplayType_PnL,
+	OECReplayType_Orders = TORLAFENReplayType_Orders,
+	OECReplayType_All = TORLAFENReplayType_All
 };
 #endregion
 
@@ -311,7 +319,9 @@ public enum TORLAFENOrderState
 	TORLAFENOrderCancelled = 0x6,
 	TORLAFENOrderRejected = 0x7,
 	TORLAFENOrderUnknown = 0x8,
-	OECOrderNone = TORLAFENOrderNone, OECOrderWorking = TORLAFENOrderWorking, OECOrderCancelled = TORLAFENOrderCancelled
+	OECOrderNone = TORLAFENOrderNone,
+	OECOrderWorking = TORLAFENOrderWorking,
+	OECOrderCancelled = TORLAFENOrderCancelled
 };
 #endregion
 
@@ -323,7 +333,9 @@ public enum TORLAFENOrderType
 	TORLAFENLimitOrder = 0x1,
 	TORLAFENStopOrder = 0x2,
 	TORLAFENStopLimitOrder = 0x3,
-	OECMarketOrder = TORLAFENMarketOrder, OECStopOrder = TORLAFENStopOrder, OECStopLimitOrder = TORLAFENStopLimitOrder
+	OECMarketOrder = TORLAFENMarketOrder,
+	OECStopOrder = TORLAFENStopOrder,
+	OECStopLimitOrder = TORLAFENStopLimitOrder
 };
 #endregion
 

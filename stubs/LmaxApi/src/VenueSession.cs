@@ -205,7 +205,8 @@ namespace Com.Lmax.Api
         {
             Post(delegate
             {
-                if (null == m_data.Find(request.InstrumentId))
+                Instrument instrument = m_data.Find(request.InstrumentId);
+                if (null == instrument)
                 {
                     onFailure(new FailureResponse("History failed", "INSTRUMENT_NOT_FOUND"));
                     return;
@@ -224,8 +225,10 @@ namespace Com.Lmax.Api
                 {
                     bool ask = aggregate.Options.Contains(Option.ASK);
                     bool day = Resolution.DAY == aggregate.Resolution;
-                    files = rows.GroupBy(p => day ? new DateTime(p.Time.Year, p.Time.Month, 1) : p.Time.Date);
-                    lines = g => g.GroupBy(p => day ? p.Time.Date : p.Time.AddTicks(-(p.Time.Ticks % TimeSpan.TicksPerMinute)))
+                    // a forex day opens the evening before: its bar is stamped 00:00 UTC of the previous day
+                    Func<PriceRow, DateTime> dayOf = p => "CURRENCY" == instrument.AssetClass ? p.Time.Date.AddDays(-1) : p.Time.Date;
+                    files = rows.GroupBy(p => day ? new DateTime(dayOf(p).Year, dayOf(p).Month, 1) : p.Time.Date);
+                    lines = g => g.GroupBy(p => day ? dayOf(p) : p.Time.AddTicks(-(p.Time.Ticks % TimeSpan.TicksPerMinute)))
                                   .Select(bar => BarLine(bar.Key, bar.Select(p => ask ? p.Ask : p.Bid).ToList(), bar.Select(p => ask ? p.AskQty : p.BidQty).ToList()));
                 }
                 string folder = Path.Combine(Path.GetTempPath(), "venue-history", Id);

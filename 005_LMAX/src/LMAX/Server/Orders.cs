@@ -112,7 +112,8 @@ namespace LMAX.Server
             }
             catch (Exception ex)
             {
-                // A bad update is logged and dropped so the session callback keeps running.
+                // A bad update is logged and dropped; this runs as a job on the processing thread,
+                // which goes on with the next one.
                 Trace.TraceError(ex.ToString());
             }
             });

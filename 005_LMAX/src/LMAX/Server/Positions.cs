@@ -121,11 +121,13 @@ namespace LMAX.Server
             );
 
             // A flat position means the server reports it closed: remove it if tracked, and never
-            // add a flat one.
+            // add a flat one. The check runs on the processing thread, after a queued add.
             if (pos_var.IsFlat)
             {
+                m_ctx.Async(delegate {
                 if (IsExist(pos_var.ID))
                     _removed(new Position[] { pos_var });
+                });
             }
             else
                 _added(new Position[] { pos_var });

@@ -1359,7 +1359,7 @@ namespace LMAX.Server
 
                 public bool IsSubRequest(HDataRequest _params)
                 {
-                    return m_params.Expose.IsSubInterval(_params);
+                    return m_params.IsSubInterval(_params);
                 }
 
                 public void AddSink(MulticastDelegate _sink)

@@ -63,8 +63,9 @@ namespace LMAX.Server
             catch( LMAXException ex )
             {
                 // Only LMAXException is caught, which includes an unsupported category; the local
-                // entry is removed with the message as the reason.
-                m_orders.Remove(_params, _order_id, ex.Message);
+                // entry is removed with the message as the reason, on the processing thread after
+                // the queued add.
+                m_ctx.Async(delegate { m_orders.Remove(_params, _order_id, ex.Message); });
             };
             // The ID is returned even after a failure; it combines order and instrument IDs so
             // CancelOrder can recover both.
