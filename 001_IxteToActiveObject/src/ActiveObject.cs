@@ -168,7 +168,7 @@ namespace IxteTo.ActiveObject
 
         /// <summary>
         /// Runs a single task and disposes it. Exceptions from the delegate are reported through
-        /// Trace.Fail and never reach the caller, not even a sync caller.
+        /// Trace.Fail; only a sync caller gets them back, from its wait.
         /// </summary>
         protected void process_task(ITask _func)
         {
@@ -314,7 +314,11 @@ namespace IxteTo.ActiveObject
             {
                 // The second argument, true, makes WaitOne leave the synchronization context
                 // before waiting.
-                return m_executed.WaitOne(ms, true);
+                bool _ret = m_executed.WaitOne(ms, true);
+                // An exception from the delegate reaches the sync caller.
+                if (null != m_error)
+                    m_error.Throw();
+                return _ret;
             }
             public override bool IsSync { get { return true; } }
 
@@ -323,6 +327,11 @@ namespace IxteTo.ActiveObject
                 try
                 {
                     base.Do();
+                }
+                catch (System.Exception _ex)
+                {
+                    m_error = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(_ex);
+                    throw;
                 }
                 finally
                 {
@@ -343,6 +352,7 @@ namespace IxteTo.ActiveObject
             #endregion
 
             private readonly System.Threading.AutoResetEvent m_executed = new System.Threading.AutoResetEvent(false);
+            private System.Runtime.ExceptionServices.ExceptionDispatchInfo m_error;
         }
         #endregion
 
@@ -391,7 +401,10 @@ namespace IxteTo.ActiveObject
 
             public override bool Wait(int ms)
             {
-                return m_executed.WaitOne(ms, true);
+                bool _ret = m_executed.WaitOne(ms, true);
+                if (null != m_error)
+                    m_error.Throw();
+                return _ret;
             }
             public override bool IsSync { get { return true; } }
 
@@ -400,6 +413,11 @@ namespace IxteTo.ActiveObject
                 try
                 {
                     base.Do();
+                }
+                catch (System.Exception _ex)
+                {
+                    m_error = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(_ex);
+                    throw;
                 }
                 finally
                 {
@@ -420,6 +438,7 @@ namespace IxteTo.ActiveObject
             #endregion
 
             private readonly System.Threading.AutoResetEvent m_executed = new System.Threading.AutoResetEvent(false);
+            private System.Runtime.ExceptionServices.ExceptionDispatchInfo m_error;
         }
         #endregion
 

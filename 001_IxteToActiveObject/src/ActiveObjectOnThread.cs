@@ -45,6 +45,8 @@ namespace IxteTo.ActiveObject
         public override void Dispose()
         {
             Stop();
+            m_evnt.Close();
+            m_stop_evnt.Close();
         }
         #endregion
 
@@ -68,6 +70,7 @@ namespace IxteTo.ActiveObject
             Stop();
             lock(this)
             {
+                m_signal = Signals.Work;
                 m_thread = new System.Threading.Thread(new System.Threading.ThreadStart(execution_flow));
                 m_thread.SetApartmentState(_appartmen);
                 m_thread.Start();
@@ -123,6 +126,9 @@ namespace IxteTo.ActiveObject
             get
             {
                 bool _ret;
+                // The worker itself is active; Stop holds the lock while it waits for the worker.
+                if (IsMyWorkThread)
+                    return true;
                 lock(this)
                 {
                     _ret = object.ReferenceEquals(null, m_thread);
@@ -151,9 +157,14 @@ namespace IxteTo.ActiveObject
         private void set_signal(Signals _val)
         {
             // The signal value is written before the event is set, so the woken worker reads the
-            // new value when it checks the loop condition.
-            m_signal = _val;
-            m_evnt.Set();
+            // new value when it checks the loop condition. Once Stop is written, a task posted by
+            // another thread does not turn it back into Work: only Start does.
+            lock (m_evnt)
+            {
+                if (Signals.Stop != m_signal)
+                    m_signal = _val;
+                m_evnt.Set();
+            }
         }
 
         /// <summary>

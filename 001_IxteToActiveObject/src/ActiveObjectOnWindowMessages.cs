@@ -25,8 +25,7 @@ namespace IxteTo.ActiveObject
         /// <param name="_start">if True AO starts immediatelly after creation else will be not started after creation</param>
         public ActiveObjectOnWindowMessages(bool _start)
         {
-            // The transport exists from construction, and IsActive reports only whether it is
-            // non-null. So even an object that was never started counts as active.
+            // The transport exists from construction; IsActive also asks whether it is started.
             m_transport = new WndTransport(this);
 
             if(_start)
@@ -89,7 +88,7 @@ namespace IxteTo.ActiveObject
         /// <summary>
         /// check active state
         /// </summary>
-        public override bool IsActive { get { return false == object.ReferenceEquals(null, m_transport); } }
+        public override bool IsActive { get { return false == object.ReferenceEquals(null, m_transport) && m_transport.IsStarted; } }
         #endregion
 
         protected override void _on_new_task(ITask _func)
@@ -152,6 +151,8 @@ namespace IxteTo.ActiveObject
             public void signal_processed()
             {
             }
+
+            public bool IsStarted { get { return false == object.ReferenceEquals(null, m_wnd); } }
 
             ////! starting thread working
             public void start()

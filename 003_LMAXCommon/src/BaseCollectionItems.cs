@@ -480,6 +480,9 @@ namespace LMAX.Common {
             /// </summary>
             void check_for_flush() {
                 CacheFireStrategy cacheFireStrategy;
+                // The collection lock comes first, as on the change path, which holds it while it
+                // calls fire_changed.
+                Monitor.Enter(m_master);
                 Monitor.Enter(cacheFireStrategy = this);
                 try {
                     if (m_items.Count == 0) {
@@ -489,6 +492,7 @@ namespace LMAX.Common {
                     m_items.Clear();
                 } finally {
                     Monitor.Exit(cacheFireStrategy);
+                    Monitor.Exit(m_master);
                 }
             }
 

@@ -743,7 +743,9 @@ namespace LMAX.Common
 
             System.Threading.AutoResetEvent event_wait = new System.Threading.AutoResetEvent(false);
             timer.Dispose(event_wait);
-            event_wait.WaitOne(_timeout, false);
+            // Closed only once signalled: after a timeout the timer may still signal it.
+            if (event_wait.WaitOne(_timeout, false))
+                event_wait.Close();
         }
 
         public static void DisposeTimer(System.Threading.Timer timer)
@@ -765,7 +767,7 @@ namespace LMAX.Common
             using ( var stream = new System.IO.MemoryStream() )
             {
                 new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, _obj);
-                return System.Convert.ToBase64String(stream.GetBuffer());
+                return System.Convert.ToBase64String(stream.ToArray());
             }
         }
 

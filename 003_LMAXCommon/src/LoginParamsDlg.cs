@@ -135,6 +135,7 @@ namespace LMAX.Common
         {
             Params = new LoginParams ( tbURL.Text, tbLogin.Text, tbPassword.Text, CurrentPT );
             ParamsStorage.Save ( this.Params, m_ctx );
+            m_default_assoc[CurrentPT] = tbURL.Text;
             m_default_assoc.Flush();
         }
 

@@ -122,7 +122,7 @@ namespace LMAX.Common
             {
                 new BinaryFormatter ().Serialize ( _stream, _items );
 
-                return _stream.GetBuffer ();
+                return _stream.ToArray ();
             }
         }
 

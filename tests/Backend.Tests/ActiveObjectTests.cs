@@ -107,7 +107,8 @@ namespace Backend.Tests
                 {
                     ao.DoAsync(() => { throw new InvalidOperationException("boom"); });
                     Assert.Equal(1, ao.DoSync(() => 1));
-                    ao.DoSync(() => { throw new InvalidOperationException("boom"); });
+                    // the sync caller gets the delegate's exception back
+                    Assert.Equal("boom", Assert.Throws<InvalidOperationException>(() => ao.DoSync(() => { throw new InvalidOperationException("boom"); })).Message);
                     Assert.Equal(2, ao.DoSync(() => 2));
                 }
             }
@@ -123,6 +124,35 @@ namespace Backend.Tests
             var wm = new ActiveObjectOnWindowMessages(true);
             wm.Dispose();
             Assert.Throws<InvalidOperationException>(() => wm.DoSync(() => 1));
+            // built without starting, or stopped: not active
+            foreach (var idle in new[] { new ActiveObjectOnWindowMessages(), new ActiveObjectOnWindowMessages(true) })
+            {
+                idle.Stop();
+                Assert.False(idle.IsActive);
+                Assert.Throws<InvalidOperationException>(() => idle.DoAsync(() => { }));
+            }
+        }
+
+        [Fact]
+        public void OnThread_StopRunsWhatAQueuedTaskPostsWhileItStops()
+        {
+            var ao = new ActiveObjectOnThread();
+            var started = new ManualResetEvent(false);
+            bool active = false, posted = false;
+            ao.DoAsync(() =>
+            {
+                started.Set();
+                Thread.Sleep(200);
+                active = ao.IsActive;
+                ao.DoAsync(() => posted = true);
+            });
+            started.WaitOne();
+            var stopper = new Thread(() => ao.Stop(true)) { IsBackground = true };
+            stopper.Start();
+            Assert.True(stopper.Join(5000));
+            Assert.True(active);
+            Assert.True(posted);
+            Assert.False(ao.IsActive);
         }
     }
 }

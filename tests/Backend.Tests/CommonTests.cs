@@ -139,6 +139,7 @@ namespace Backend.Tests
         sealed class Accounts : BaseCollectionItems<Account>
         {
             public Accounts() : base(null) { }
+            public Accounts(int batch_ms) : base(null, false, batch_ms, true) { }
             public void Add(params Account[] a) { _added(a); }
             public void Change(params Account[] a) { _changed(a); }
             public void Remove(params Account[] a) { _removed(a); }
@@ -162,6 +163,30 @@ namespace Backend.Tests
             Assert.False(c.Exists("1"));
             Assert.Equal(new[] { "added a", "changed b", "changed c", "deleted c" }, log);
             Assert.Equal("a", Assert.Single(packed).Username);
+        }
+
+        [Fact]
+        public void Collection_BatchedChangesFlushOnTheTimerWhileAnotherThreadChanges()
+        {
+            var changed = new List<string>();
+            var c = new Accounts(50);
+            c.Changed += items => { lock (changed) changed.Add(items[0].Username); };
+            c.Add(new Account(1, "a", "USD"));
+            c.Change(new Account(1, "b", "USD"));
+            var changer = new System.Threading.Thread(() =>
+            {
+                lock (c)
+                {
+                    // the timer's flush finds "b" batched and waits for the collection lock
+                    System.Threading.Thread.Sleep(300);
+                    c.Change(new Account(1, "c", "USD"));
+                }
+            }) { IsBackground = true };
+            changer.Start();
+            Assert.True(changer.Join(5000));
+            // one batch per id keeps the latest
+            Assert.True(TestVenue.WaitFor(() => { lock (changed) return changed.Contains("c"); }));
+            c.Dispose();
         }
     }
 }
