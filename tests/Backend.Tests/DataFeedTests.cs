@@ -120,6 +120,9 @@ namespace Backend.Tests
             DateTime until = DateTime.UtcNow.AddSeconds(1);
             TestVenue.WaitFor(() => DateTime.UtcNow > until);
             Assert.Equal(second, sink.Of<STick>(2).Length);
+            // the first id, left first, can be used again
+            Advise(feed, 1, "UK100", Resolution.ResolutionTick, 200, now, to);
+            Assert.True(TestVenue.WaitFor(() => first + 2 < sink.Of<STick>(1).Length));
             feed.UnInitialize();
         }
 

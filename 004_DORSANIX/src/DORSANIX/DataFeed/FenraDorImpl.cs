@@ -1645,12 +1645,15 @@ namespace LMAX.DataFeed
             private void _check_for_disposed(Int32 _id, ITransaction _trans)
             {
                 // Only the last subscriber's removal disposes the shared transaction; earlier
-                // removals just drop their id from it. The id mapping is left in place until then.
+                // removals just drop their id from it and from the id mapping.
+                lock (this)
+                {
+                    m_transactions_by_id.Remove(_id);
+                }
                 if (_trans.CanBeDisposed)
                 {
                     lock (this)
                     {
-                        m_transactions_by_id.Remove(_id);
                         m_transactions_by_request.Remove(_trans.RequestID);
                     }
                     _trans.Dispose();

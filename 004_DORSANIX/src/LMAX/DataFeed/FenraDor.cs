@@ -25,7 +25,9 @@ namespace LMAX.DataFeed
 			}
 			// Returns true only when the dialog is accepted and yields a different settings
 			// object.
-			if (DialogResult.OK == dlg.ShowDialog() && m_params != dlg.Params)
+			DialogResult result = dlg.ShowDialog();
+			dlg.Dispose();
+			if (DialogResult.OK == result && m_params != dlg.Params)
 			{
 				m_params = dlg.Params;
 				return true;
@@ -75,8 +77,9 @@ namespace LMAX.DataFeed
 					{
 						Trace.TraceError(e.ToString());
 						LogText(e.Message);
-						// The loop retries after an error; if the user then cancels, the last
-						// error is rethrown instead of returning null.
+						// The proxy is dropped, so the next pass asks for the settings again; if
+						// the user then cancels, the last error is rethrown instead of returning null.
+						dispose_service();
 						exc = e;
 					}
 				}
