@@ -44,6 +44,7 @@ namespace LMAX.Server
         {
             if( null != m_updater )
                 LMAX.Common.Utils.DisposeTimer(m_updater);
+            m_updater = null;
         }
         void _on_connect()
         {
@@ -101,6 +102,11 @@ namespace LMAX.Server
                 return;
             disposed = true;
             m_ctx.ConnectionStateChanged -= _ConnectionStateChanged;
+            // Disposed while connected: the requests stop and the session lets go of this.
+            _stop_req_timer();
+            var session = m_ctx.Session;
+            if( null != session )
+                session.AccountStateUpdated -= _AccountStateUpdated;
             base.Dispose();
         }
 

@@ -37,12 +37,13 @@ namespace LMAX.Server
         {
             if (disposed) return;
             // Release returns true only for the last reference; earlier Dispose calls leave the
-            // Core cached and usable.
+            // Core cached and usable. The cache's lock is held, so no lookup takes this Core
+            // between its last Release and its removal.
+            lock (CoreAccessor.s_Cores)
             if (m_impl.Release())
             {
                 disposed = true;
-                // Removal goes through the accessor's lock so it cannot race a concurrent Server
-                // lookup.
+                // Removal goes through the accessor's lock, already held here.
                 m_master.remove(this);
             }
         }

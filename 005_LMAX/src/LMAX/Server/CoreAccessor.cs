@@ -31,12 +31,13 @@ namespace LMAX.Server
                     core = new Core(this, _params);
                     s_Cores[_params.Hash] = core;
                 }
+                // Counted under the lock that a Core's Dispose holds while it releases and leaves
+                // the cache; each caller must Dispose once to balance this AddRef.
+                core.AddRef();
             }
-            // Counted outside the lock; each caller must Dispose once to balance this AddRef.
-            core.AddRef();
             return core;
         }
-        private static readonly Dictionary<String, Core> s_Cores = new Dictionary<string, Core>();
+        internal static readonly Dictionary<String, Core> s_Cores = new Dictionary<string, Core>();
         //
         public ILMAXServer DefaultServer{get { return new CoreSingleton(); }}
         //

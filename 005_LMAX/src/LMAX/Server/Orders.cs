@@ -128,9 +128,15 @@ namespace LMAX.Server
         {
             if (disposed) return;
             disposed = true;
-            // Unhooks only connection events; session handlers are removed by the Disconnected
-            // case.
+            // Unhooks connection events, and the session's handlers while still connected.
             m_ctx.ConnectionStateChanged -= _ConnectionStateChanged;
+            var session = m_ctx.Session;
+            if (null != session)
+            {
+                session.OrderChanged -= _OrderChanged;
+                session.OrderExecuted -= _OrderExecuted;
+                session.InstructionRejected -= _InstructionRejected;
+            }
             base.Dispose();
         }
         //

@@ -47,7 +47,7 @@ namespace LMAX.Server
                 if( !IsLoggedIn )
                     Login(m_last_login_params);
                 else
-                    ++ m_connection_cntr;
+                    Interlocked.Increment(ref m_connection_cntr);
             }
 
             public void Login(LoginParams _params)
@@ -106,7 +106,7 @@ namespace LMAX.Server
             public void Logout()
             {
                 // Only the last Logout closes the session; earlier calls just lower the count.
-                if( 0 == -- m_connection_cntr )
+                if( 0 == Interlocked.Decrement(ref m_connection_cntr) )
                     _logout();
             }
             public ConnectionState State
@@ -119,7 +119,8 @@ namespace LMAX.Server
                 }
             }
             
-            public string LoggedInUserName { get { return IsLoggedIn ? Session.AccountDetails.Username : string.Empty; } }
+            // A reconnect clears the session while the count stays, so the session is checked too.
+            public string LoggedInUserName { get { ISession session = m_session; return IsLoggedIn && null != session ? session.AccountDetails.Username : string.Empty; } }
 
             public event TConnectionStateChanged ConnectionStateChanged
             {
@@ -283,8 +284,10 @@ namespace LMAX.Server
             }
             catch (Exception e)
             {
-                // Creation failure is reported and rethrown, while the counter stays raised.
+                // Creation failure is reported and rethrown; the counter goes back down, so the
+                // next AddRef tries again.
                 System.Diagnostics.Trace.Assert(false, e.ToString());
+                --m_counter;
                 throw;
             }
         }

@@ -57,6 +57,7 @@ namespace LMAX.Server
         {
             // Drops every instrument on disconnect; lookups then wait again until the next connect
             // reloads the list.
+            m_symbols_loaded = false;
             _removed_all();
         }
 
@@ -323,7 +324,9 @@ namespace LMAX.Server
             public void SubscribeToRT(RTDataRequest _request, TOnRealTime _sink, bool _dont_fire_cur_state, bool _high_priority)
             {
                 // The helper's Dispose sends the book subscription only after the sink is
-                // attached, so no first update arrives before a subscriber exists.
+                // attached, so no first update arrives before a subscriber exists. The pool's lock
+                // is held until then, so a last sink leaving meanwhile does not drop the subscriber.
+                lock (m_pool)
                 using (SubscribeHelper item_helper = access_item(_request.Instrument, _high_priority))
 				{
 					switch (_request.Field)
@@ -386,6 +389,7 @@ namespace LMAX.Server
 
             public void SubscribeDOM(DomRequest _request, TOnDOM _sink)
             {
+                lock (m_pool)
                 using (SubscribeHelper item_helper = access_item(_request.Instrument, true))
                 {
 					item_helper.Item.OnDOM += _sink;
@@ -401,6 +405,7 @@ namespace LMAX.Server
 
 			public void SubscribeSL(StatusLineRequest _request, TOnStatusLine _sink)
 			{
+                lock (m_pool)
                 using (SubscribeHelper item_helper = access_item(_request.Instrument, true))
 				{
 					item_helper.Item.OnStatusLine += _sink;
@@ -754,7 +759,7 @@ namespace LMAX.Server
 
 				internal void SubscribeOnAsk(TOnRealTime _value, bool _dont_fire)
 				{
-					m_on_ask += _value;
+					OnAsk += _value;
 					if (!_dont_fire) { _refire(_value, m_last_ask); }
 				}
 
@@ -768,7 +773,7 @@ namespace LMAX.Server
 
 				internal void SubscribeOnBid(TOnRealTime _value, bool _dont_fire)
 				{
-					m_on_bid += _value;
+					OnBid += _value;
 					if (!_dont_fire) { _refire(_value, m_last_bid); }
 				}
 
@@ -782,7 +787,7 @@ namespace LMAX.Server
 
 				internal void SubscribeOnAskBid(TOnRealTime _value, bool _dont_fire)
 				{
-					m_on_ask_bid += _value;
+					OnAskBid += _value;
 					// Ask is re-sent before bid, unlike live updates, where bid comes first.
 					if (!_dont_fire) { _refire(_value, m_last_ask, m_last_bid); }
 				}
@@ -797,7 +802,7 @@ namespace LMAX.Server
 
 				internal void SubscribeTrade(TOnRealTime _value, bool _dont_fire)
 				{
-					m_on_trade += _value;
+					OnTrade += _value;
 					if (!_dont_fire) { _refire(_value, m_last_trade); }
 				}
 
@@ -1079,7 +1084,10 @@ namespace LMAX.Server
                             }
                             else
                             {
+                                // Like a failed download, it is marked complete with no data.
                                 Trace.TraceWarning("download from {0} was finished unsuccessfully after {1} attempt(s).", m_url, m_request_count);
+                                m_complete = true;
+                                m_parent.OnDataLoaded();
                             }
                         }
                     }
@@ -1107,9 +1115,11 @@ namespace LMAX.Server
                         }
                         catch (Exception ex)
                         {
-                            // Any failure while reading leaves the loader incomplete, so later
-                            // loaders in the parent are never delivered.
+                            // A failure while reading marks the loader complete with what was
+                            // read, so later loaders in the parent are still delivered.
                             Trace.Fail(ex.ToString());
+                            m_complete = true;
+                            m_parent.OnDataLoaded();
                         }
                     }
 
