@@ -206,6 +206,22 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void AChangeRejectedTwice_RePlacesTheOldOrderOnce()
+        {
+            var limit = new MTPA_SOrder3 { Action = MTPA_OrdrActn.MTPA_OrdrActnBuy, Quantity = 1, Category = MTPA_OrdrCtgry.MTPA_OrdrCtgryLimit, LimitPrice = 1.0 };
+            var ao = new SActiveOrder(limit, "EUR/USD", "504", 1);
+            limit.Quantity = 2;
+            Assert.Equal(SActiveOrder.eModeAction.eOMCancel, ao.ModifyOrder(new SActiveOrder(limit, "EUR/USD", "504", 1), MTPA_ModifiableOrderFields.ofQuantity));
+            Func<MTPA_OrdrsStatus, SActiveOrder.eModeAction> reply = state =>
+                ao.OnOrderState(new Order(1, "7", 1, 504, 1.0m, 1, 0, null, OrderCategory.LIMIT, OrderAction.BUY, state, ""));
+            Assert.Equal(SActiveOrder.eModeAction.eOMPlace, reply(MTPA_OrdrsStatus.orsCanceled));
+            Assert.Equal(SActiveOrder.eModeAction.eOMPlace, reply(MTPA_OrdrsStatus.orsRejected));
+            Assert.Equal(1, ao.Order3.Quantity);
+            Assert.Equal(SActiveOrder.eModeAction.eOMNone, reply(MTPA_OrdrsStatus.orsRejected));
+            Assert.Equal(MTPA_OrdrsStatus.orsRejected, ao.State);
+        }
+
+        [Fact]
         public void Stops_AreHeldUntilThePriceCrosses_EditedInPlace_AndFilledUnderTheHostId()
         {
             TestHost host;

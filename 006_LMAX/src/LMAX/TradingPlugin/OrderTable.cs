@@ -348,7 +348,7 @@ namespace LMAX.TradingPlugin
         }
         /// <summary>
         /// Reply to the re-placed order. If it is rejected, the old order is restored and placed
-        /// again, unless the old one was a stop. A partial fill keeps the modified mode so that
+        /// again once, unless the old one was a stop. A partial fill keeps the modified mode so that
         /// later updates stay on this path.
         /// </summary>
         private SActiveOrder.eModeAction OnModifiedState(MTPA_OrdrsStatus state)
@@ -366,6 +366,8 @@ namespace LMAX.TradingPlugin
                     m_order3 = m_order3old;
 
                     m_state = MTPA_OrdrsStatus.MTPA_OrdrsStatusPending;
+                    // The old order is placed as a plain one, so its own rejection ends it.
+                    m_omode = eOrderMode.eOMDefult;
 
                     return eModeAction.eOMPlace;
 

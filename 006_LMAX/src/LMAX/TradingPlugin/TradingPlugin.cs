@@ -444,9 +444,9 @@ namespace LMAX.TradingPlugin
             if (null != m_adviser3)
             {
                 Position old;
-                // Only attributes that differ from the last cached position are sent. A new symbol
+                // Only attributes that differ from the last cached position are sent. A new position
                 // sends average price, quantity and open P/L.
-                if (m_positions.TryGetValue(position.Instrument.Name, out old))
+                if (m_positions.TryGetValue(position.ID, out old))
                 {
                     // avg price
                     if (position.AvgPrice != old.AvgPrice)
@@ -491,9 +491,8 @@ namespace LMAX.TradingPlugin
                                                   position.OpenPL,
                                                   position.Instrument.Currency);
                 }
-                // The cache is keyed by instrument name only. A position for the same instrument
-                // in another account replaces the entry.
-                m_positions[position.Instrument.Name] = position;
+                // The cache is keyed by account and instrument.
+                m_positions[position.ID] = position;
             }
         }
 
