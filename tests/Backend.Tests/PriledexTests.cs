@@ -20,7 +20,7 @@ namespace Backend.Tests
             string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "broker");
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "contracts.csv"),
-                "ESH4,ES,E-mini Mar 2024,Future,CME,0.25,50,2,2024-03-15\nEUR/USD,EUR/USD,Euro,Forex,FOREX,0.00001,100000,5,\nSPX,SPX,S&P 500,Index,CBOE,0.01,1,2,\n");
+                "ESH4,ES,E-mini Mar 2024,Future,CME,0.25,50,2,2024-03-15\nEUR/USD,EUR/USD,Euro,Forex,FOREX,0.00001,100000,5,\nSPX,SPX,S&P 500,Index,CBOE,0.01,1,2,\nNKH4,NK,Nikkei Mar 2024,Future,OSE,500,1,0,2024-03-08\n");
             File.WriteAllText(Path.Combine(folder, "accounts.csv"), "demo,demo,A1,100000\n");
             var lines = new List<string>();
             for (int i = 0; i < 4; i++)
@@ -29,6 +29,7 @@ namespace Backend.Tests
                 lines.Add("ESH4," + t + ",5000,10,5000.25,12,5000.25,3");
                 lines.Add("EUR/USD," + t + ",1.10000,5,1.10002,6,1.10002,1");
                 lines.Add(string.Format("SPX,{0},{1},1,{2},1,{1},1", t, 4990 + i, 4990.5 + i));
+                lines.Add("NKH4," + t + ",39000,2,39500,3,39500,1");
             }
             File.WriteAllText(Path.Combine(folder, "prices.csv"), string.Join("\n", lines) + "\n");
             return folder;
@@ -137,7 +138,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void Prices_ComeInBatchesWithoutEmptyRecords_AndTheDomKeepsFiveDecimals()
+        public void Prices_ComeInBatchesWithoutEmptyRecords_AndTheDomKeepsTheTicksDecimals()
         {
             Client c = Client.Connected();
             Assert.True(TestVenue.WaitFor(() => c.Of<string>().Contains("accounts A1") && 1 == c.Api.IsContractReady("EUR/USD") && 1 == c.Api.IsContractReady("ESH4")));
@@ -150,6 +151,12 @@ namespace Backend.Tests
             S_DOMRow top = c.Of<Tuple<string, S_DOMRow[]>>().First(d => d.Item1 == "EUR/USD").Item2[0];
             Assert.Equal(new[] { 1.1, 1.10002 }, new[] { top.Bid, top.Ask });
             Assert.Equal(1, c.Api.Unsubscribe("EUR/USD"));
+            // a whole tick keeps whole prices
+            Assert.True(TestVenue.WaitFor(() => 1 == c.Api.IsContractReady("NKH4")));
+            Assert.Equal(1, c.Api.Subscribe("NKH4", true));
+            Assert.True(TestVenue.WaitFor(() => c.Of<Tuple<string, S_DOMRow[]>>().Any(d => d.Item1 == "NKH4")));
+            top = c.Of<Tuple<string, S_DOMRow[]>>().First(d => d.Item1 == "NKH4").Item2[0];
+            Assert.Equal(new[] { 39000.0, 39500.0 }, new[] { top.Bid, top.Ask });
             c.Stop();
         }
 

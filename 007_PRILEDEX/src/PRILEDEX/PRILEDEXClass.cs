@@ -297,6 +297,11 @@ namespace PRILEDEX
         public int UnInitialize()
         {
             int res = RES_OK;
+            // A client still connected is disconnected first: the timer stops and its handlers go.
+            Disconnect();
+            if (m_LogFile != null)
+                m_LogFile.Close();
+            m_LogFile = null;
             oecClient1 = null;
             GC.Collect();
             GC.WaitForPendingFinalizers();
@@ -470,6 +475,8 @@ namespace PRILEDEX
             return (this.oecClient1 == null ? false : true);
         }
 
+        // Synchronized: the timer thread and the API's callbacks share the collected data.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void UpdateRT()
         {
             int len = this.m_RTData.Length;
@@ -1776,6 +1783,7 @@ namespace PRILEDEX
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void UpdateMP()
         {
             foreach (Contract c in this.MPReqs.Values)
@@ -1823,6 +1831,7 @@ namespace PRILEDEX
         //
         // Returns:
         //     1 on success, 0 on failure.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public int RequestPositionInfo(string strContract)
         {
             int res = RES_FAIL;
@@ -2043,7 +2052,9 @@ namespace PRILEDEX
             }
             catch (Exception ex)
             {
-
+                if (this.OnErrorEvent != null)
+                    this.OnErrorEvent("OnLoginComplete failed: " + ex.Message);
+                this.Log("=============== LOGIN COMPLETE ERR: " + ex.Message);
             }
             this.bConnecting = false;
         }
@@ -2183,6 +2194,7 @@ namespace PRILEDEX
             return RES_OK;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void AddRTTick(ref OECRTData RTData)
         {
             //Collect data separately in the arrays
@@ -2216,10 +2228,12 @@ namespace PRILEDEX
         public System.Collections.Hashtable m_WaitRTSubscribes;
         private int GetNumDigits(double MinTick)
         {
-            if (MinTick >= 1)
-                return (int)MinTick;
+            // The digits after the decimal point; a whole tick has none.
+            string tick = ((decimal)MinTick).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            if (tick.IndexOf('.') < 0)
+                return 0;
 
-            int ndigits = ((decimal)MinTick).ToString(System.Globalization.CultureInfo.InvariantCulture).Length - 2;
+            int ndigits = tick.Length - tick.IndexOf('.') - 1;
             return ndigits;
         }
 
@@ -2378,6 +2392,7 @@ namespace PRILEDEX
             RefreshMP();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnRTTick(ref OECRTData RTData)
         {
             this.CurPrices[RTData.m_Contract] = RTData;
