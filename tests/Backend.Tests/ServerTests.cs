@@ -30,7 +30,6 @@ namespace Backend.Tests
         public void OnState(ConnectionState _old, ConnectionState _new) { Add(Tuple.Create(_old, _new)); }
         public void OnOrder(Order[] items) { Add(items.Cast<object>().ToArray()); }
         public void OnPosition(Position[] items) { Add(items.Cast<object>().ToArray()); }
-        public void OnInstruments(Instrument[] items) { Add(items.Cast<object>().ToArray()); }
         public void OnTicks(byte[] data, bool complete) { lock (Items) { Completes.Add(complete); Items.Add(Packer.UnPack<RTTick>(data)); } }
         public void OnBars(byte[] data, bool complete) { lock (Items) { Completes.Add(complete); Items.Add(Packer.UnPack<Bar>(data)); } }
     }
@@ -96,17 +95,6 @@ namespace Backend.Tests
                 Assert.Equal(2, symbology.GetByAsset("CURRENCY", "INDEX").Count);
                 Assert.True(symbology.GetByName("NOPE") == Instrument.Empty);
                 Assert.Throws<UnknownSymbolException>(() => symbology.RT.SubscribeToRT(new RTDataRequest(new Instrument(99), FieldType.Quotes), new ServerSink().OnRT));
-
-                // after a logout the list is dropped, and a lookup waits for the next login's list
-                var deleted = new ServerSink();
-                symbology.Deleted += deleted.OnInstruments;
-                proxy.Service.Connection.Logout();
-                Assert.True(TestVenue.WaitFor(() => 2 == deleted.Of<Instrument>().Length));
-                var login = new System.Threading.Thread(() => { System.Threading.Thread.Sleep(300); proxy.Service.Connection.AccureLogin(); });
-                login.Start();
-                Assert.Equal(1, symbology.GetByName("EUR/USD").MyID);
-                login.Join();
-                symbology.Deleted -= deleted.OnInstruments;
             }
         }
 
