@@ -2230,10 +2230,11 @@ namespace PRILEDEX
         {
             // The digits after the decimal point; a whole tick has none.
             string tick = ((decimal)MinTick).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            if (tick.IndexOf('.') < 0)
+            int point = tick.IndexOf('.');
+            if (point < 0)
                 return 0;
 
-            int ndigits = tick.Length - tick.IndexOf('.') - 1;
+            int ndigits = tick.Length - point - 1;
             return ndigits;
         }
 
