@@ -66,8 +66,7 @@ namespace IxteTo.ActiveObject
         /// <param name="_func">function delegate to execute</param>
         public void DoSync(TVoidFunc _func)
         {
-            // -1 is passed on to WaitHandle.WaitOne, where it means wait with no timeout.
-            DoSync(_func, -1);
+            DoSync(_func, System.Threading.Timeout.Infinite);
         }
 
         /// <summary>
@@ -90,7 +89,7 @@ namespace IxteTo.ActiveObject
         /// <returns>the result of delegate execution</returns>
         public R DoSync<R>(TFunc<R> _func)
         {
-            return DoSync(_func, -1);
+            return DoSync(_func, System.Threading.Timeout.Infinite);
         }
 
         /// <summary>
@@ -251,8 +250,8 @@ namespace IxteTo.ActiveObject
                 {
                     // Disposing a pending task wakes any sync caller waiting on it, so clearing
                     // the queue never leaves a caller blocked.
-                    foreach (ITask _finally in m_funcs)
-                        _finally.Dispose();
+                    foreach (ITask _task in m_funcs)
+                        _task.Dispose();
                     m_funcs.Clear();
                 }
             }
