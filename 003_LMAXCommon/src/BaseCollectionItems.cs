@@ -14,12 +14,12 @@ namespace LMAX.Common {
     /// change events go through a fire strategy that may batch them.
     /// </summary>
     public class BaseCollectionItems<TEntity> : Utils.MarshalByRefObjectInfiniteLifeTime, ICollectionItems<TEntity>, IDisposable where TEntity : IEquatable<TEntity>, ICloneable<TEntity>, IEntity<TEntity> {
-        private TItemsChanged<TEntity> w;
-        private TItemsChanged<TEntity> x;
-        private TItemsChanged<TEntity> y;
-        private TItemsChangedLL z;
-        private TItemsChangedLL aa;
-        private TItemsChangedLL ab;
+        private TItemsChanged<TEntity> m_added;
+        private TItemsChanged<TEntity> m_changed;
+        private TItemsChanged<TEntity> m_deleted;
+        private TItemsChangedLL m_added_ll;
+        private TItemsChangedLL m_changed_ll;
+        private TItemsChangedLL m_deleted_ll;
         readonly IProcessingCtx m_processing_ctx;
         protected readonly Dictionary<string, TEntity> m_entities = new Dictionary<string, TEntity>();
         readonly IFireStrategy m_fire_changes_strategy;
@@ -36,17 +36,14 @@ namespace LMAX.Common {
         /// </summary>
         TEntity[] Items_Core {
             get {
-                BaseCollectionItems<TEntity> baseCollectionItems;
-                Monitor.Enter(baseCollectionItems = this);
-                TEntity[] entityArray;
+                Monitor.Enter(this);
                 try {
-                    var entityArray2 = new TEntity[m_entities.Values.Count];
-                    m_entities.Values.CopyTo(entityArray2, 0);
-                    entityArray = entityArray2;
+                    var entityArray = new TEntity[m_entities.Values.Count];
+                    m_entities.Values.CopyTo(entityArray, 0);
+                    return entityArray;
                 } finally {
-                    Monitor.Exit(baseCollectionItems);
+                    Monitor.Exit(this);
                 }
-                return entityArray;
             }
         }
 
@@ -85,8 +82,7 @@ namespace LMAX.Common {
         /// </summary>
         public virtual bool TryGetByID(Predicate<TEntity> _finder, out TEntity _result) {
             _result = default(TEntity);
-            BaseCollectionItems<TEntity> baseCollectionItems;
-            Monitor.Enter(baseCollectionItems = this);
+            Monitor.Enter(this);
             try {
                 foreach (var entity in m_entities.Values) {
                     if (!_finder(entity)) continue;
@@ -95,7 +91,7 @@ namespace LMAX.Common {
                 }
                 return false;
             } finally {
-                Monitor.Exit(baseCollectionItems);
+                Monitor.Exit(this);
             }
         }
 
@@ -112,66 +108,66 @@ namespace LMAX.Common {
         public event TItemsChanged<TEntity> Added {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add {
-                w += value;
+                m_added += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove {
-                w -= value;
+                m_added -= value;
             }
         }
 
         public event TItemsChanged<TEntity> Changed {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add {
-                x += value;
+                m_changed += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove {
-                x -= value;
+                m_changed -= value;
             }
         }
 
         public event TItemsChanged<TEntity> Deleted {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add {
-                y += value;
+                m_deleted += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove {
-                y -= value;
+                m_deleted -= value;
             }
         }
 
         public event TItemsChangedLL AddedLL {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add {
-                z += value;
+                m_added_ll += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove {
-                z -= value;
+                m_added_ll -= value;
             }
         }
 
         public event TItemsChangedLL ChangedLL {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add {
-                aa += value;
+                m_changed_ll += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove {
-                aa -= value;
+                m_changed_ll -= value;
             }
         }
 
         public event TItemsChangedLL DeletedLL {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add {
-                ab += value;
+                m_deleted_ll += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove {
-                ab -= value;
+                m_deleted_ll -= value;
             }
         }
 
@@ -186,8 +182,7 @@ namespace LMAX.Common {
         /// clone; with the simple strategy, handlers are invoked while this lock is held.
         /// </summary>
         void _changed_impl(params TEntity[] _entities) {
-            BaseCollectionItems<TEntity> baseCollectionItems;
-            Monitor.Enter(baseCollectionItems = this);
+            Monitor.Enter(this);
             try {
                 foreach (var entity in _entities) {
                     var @new = _update(entity);
@@ -195,7 +190,7 @@ namespace LMAX.Common {
                     this.m_fire_changes_strategy.fire_changed(@new);
                 }
             } finally {
-                Monitor.Exit(baseCollectionItems);
+                Monitor.Exit(this);
             }
         }
 
@@ -210,8 +205,7 @@ namespace LMAX.Common {
         void _added_impl(params TEntity[] _entities) {
             var _res_updated = new List<TEntity>();
             var added = new List<TEntity>();
-            BaseCollectionItems<TEntity> baseCollectionItems;
-            Monitor.Enter(baseCollectionItems = this);
+            Monitor.Enter(this);
             try {
                 foreach (var _entity in _entities) {
                     TEntity _res_wich_exist;
@@ -224,7 +218,7 @@ namespace LMAX.Common {
                     }
                 }
             } finally {
-                Monitor.Exit(baseCollectionItems);
+                Monitor.Exit(this);
             }
             // Added fires before the updates are applied. The added event first flushes any
             // batched changes so listeners see events in order.
@@ -241,14 +235,13 @@ namespace LMAX.Common {
         /// stored one. The Deleted event still carries the entities as passed in.
         /// </summary>
         void _removed_impl(bool _need_fire, params TEntity[] _entities) {
-            BaseCollectionItems<TEntity> baseCollectionItems;
-            Monitor.Enter(baseCollectionItems = this);
+            Monitor.Enter(this);
             try {
                 foreach (var entity in _entities) {
                     m_entities.Remove(_update(entity).ID);
                 }
             } finally {
-                Monitor.Exit(baseCollectionItems);
+                Monitor.Exit(this);
             }
             if (_need_fire) {
                 _fire_deleted(_entities);
@@ -261,13 +254,12 @@ namespace LMAX.Common {
         /// </summary>
         void _removed_all_impl() {
             TEntity[] _res;
-            BaseCollectionItems<TEntity> baseCollectionItems;
-            Monitor.Enter(baseCollectionItems = this);
+            Monitor.Enter(this);
             try {
                 _res = Items_Core;
                 m_entities.Clear();
             } finally {
-                Monitor.Exit(baseCollectionItems);
+                Monitor.Exit(this);
             }
             _fire_deleted(_res);
         }
@@ -297,9 +289,9 @@ namespace LMAX.Common {
             if (ReferenceEquals(_delegate, null)) {
                 return;
             }
-            foreach (TItemsChangedLL event0 in _delegate.GetInvocationList()) {
+            foreach (TItemsChangedLL list_handler in _delegate.GetInvocationList()) {
                 try {
-                    event0(Packer.Pack(_entities));
+                    list_handler(Packer.Pack(_entities));
                 } catch (Exception exception) {
                     Trace.TraceError(exception.ToString());
                 }
@@ -308,20 +300,20 @@ namespace LMAX.Common {
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         void _fire_added_impl(TEntity[] _entities) {
-            _fire_impl(_entities, w);
-            _fire_impl(_entities, z);
+            _fire_impl(_entities, m_added);
+            _fire_impl(_entities, m_added_ll);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         void _fire_changed_impl(TEntity[] _entities) {
-            _fire_impl(_entities, x);
-            _fire_impl(_entities, aa);
+            _fire_impl(_entities, m_changed);
+            _fire_impl(_entities, m_changed_ll);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         void _fire_deleted_impl(TEntity[] _entities) {
-            _fire_impl(_entities, y);
-            _fire_impl(_entities, ab);
+            _fire_impl(_entities, m_deleted);
+            _fire_impl(_entities, m_deleted_ll);
         }
 
         /// <summary>
@@ -344,13 +336,12 @@ namespace LMAX.Common {
 
         protected virtual void _request_entities(TItemsChanged<TEntity> _sink) {
             TEntity[] _entities;
-            BaseCollectionItems<TEntity> baseCollectionItems;
-            Monitor.Enter(baseCollectionItems = this);
+            Monitor.Enter(this);
             try {
                 _entities = new TEntity[m_entities.Values.Count];
                 m_entities.Values.CopyTo(_entities, 0);
             } finally {
-                Monitor.Exit(baseCollectionItems);
+                Monitor.Exit(this);
             }
             _sink(_entities);
         }
@@ -479,11 +470,10 @@ namespace LMAX.Common {
             /// queued.
             /// </summary>
             void check_for_flush() {
-                CacheFireStrategy cacheFireStrategy;
                 // The collection lock comes first, as on the change path, which holds it while it
                 // calls fire_changed.
                 Monitor.Enter(m_master);
-                Monitor.Enter(cacheFireStrategy = this);
+                Monitor.Enter(this);
                 try {
                     if (m_items.Count == 0) {
                         return;
@@ -491,7 +481,7 @@ namespace LMAX.Common {
                     m_master._fire_real_changed(Utils.ToArray(m_items.Values));
                     m_items.Clear();
                 } finally {
-                    Monitor.Exit(cacheFireStrategy);
+                    Monitor.Exit(this);
                     Monitor.Exit(m_master);
                 }
             }
@@ -503,14 +493,13 @@ namespace LMAX.Common {
             }
 
             void IFireStrategy.fire_changed(TEntity[] _entities) {
-                CacheFireStrategy cacheFireStrategy;
-                Monitor.Enter(cacheFireStrategy = this);
+                Monitor.Enter(this);
                 try {
                     foreach (var _value in _entities) {
                         m_items[_value.ID] = _value.Clone();
                     }
                 } finally {
-                    Monitor.Exit(cacheFireStrategy);
+                    Monitor.Exit(this);
                 }
             }
             
