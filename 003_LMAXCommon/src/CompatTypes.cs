@@ -297,22 +297,22 @@ namespace LMAX.Common
                 SBar sb = new SBar();
                 Utils.DateTime2JulianDate(TimeStamp, out sb.Date, out sb.Time);
 
-                sb.Open  = (double)(double)Open;
-                sb.High  = (double)(double)High;
-                sb.Low   = (double)(double)Low;
-                sb.Close = (double)(double)Close;
+                sb.Open  = (double)Open;
+                sb.High  = (double)High;
+                sb.Low   = (double)Low;
+                sb.Close = (double)Close;
 
-                sb.TotalTicks     = (float)(float)TotalTicks;
-                sb.UpTicks        = (float)(float)UpTicks;
-                sb.DownTicks      = (float)(float)DownTicks;
-                sb.UnchangedTicks = (float)(float)UnchangedTicks;
+                sb.TotalTicks     = (float)TotalTicks;
+                sb.UpTicks        = (float)UpTicks;
+                sb.DownTicks      = (float)DownTicks;
+                sb.UnchangedTicks = (float)UnchangedTicks;
 
-                sb.TotalVolume     = (float)(float)TotalVolume;
-                sb.UpVolume        = (float)(float)UpVolume;
-                sb.DownVolume      = (float)(float)DownVolume;
-                sb.UnchangedVolume = (float)(float)UnchangedVolume;
+                sb.TotalVolume     = (float)TotalVolume;
+                sb.UpVolume        = (float)UpVolume;
+                sb.DownVolume      = (float)DownVolume;
+                sb.UnchangedVolume = (float)UnchangedVolume;
 
-                sb.Status = 12;
+                sb.Status = (int)(BarStatus.eBS_BAR_CLOSE | BarStatus.eBS_HISTORICAL_DATA);
 
                 return sb;
             }
@@ -325,23 +325,23 @@ namespace LMAX.Common
                 SBarEx sb = new SBarEx();
                 Utils.DateTime2JulianDate(TimeStamp, out sb.Date, out sb.Time);
 
-                sb.Open  = (double)(double)Open;
-                sb.High  = (double)(double)High;
-                sb.Low   = (double)(double)Low;
-                sb.Close = (double)(double)Close;
+                sb.Open  = (double)Open;
+                sb.High  = (double)High;
+                sb.Low   = (double)Low;
+                sb.Close = (double)Close;
 
-                sb.TotalTicks     = (float)(float)TotalTicks;
-                sb.UpTicks        = (float)(float)UpTicks;
-                sb.DownTicks      = (float)(float)DownTicks;
-                sb.UnchangedTicks = (float)(float)UnchangedTicks;
+                sb.TotalTicks     = (float)TotalTicks;
+                sb.UpTicks        = (float)UpTicks;
+                sb.DownTicks      = (float)DownTicks;
+                sb.UnchangedTicks = (float)UnchangedTicks;
 
-                sb.TotalVolume     = (float)(float)TotalVolume;
-                sb.UpVolume        = (float)(float)UpVolume;
-                sb.DownVolume      = (float)(float)DownVolume;
-                sb.UnchangedVolume = (float)(float)UnchangedVolume;
+                sb.TotalVolume     = (float)TotalVolume;
+                sb.UpVolume        = (float)UpVolume;
+                sb.DownVolume      = (float)DownVolume;
+                sb.UnchangedVolume = (float)UnchangedVolume;
 
-                sb.OpenInterest = (float)(float)OpenInterest;
-                sb.Status = 12;
+                sb.OpenInterest = (float)OpenInterest;
+                sb.Status = (int)(BarStatus.eBS_BAR_CLOSE | BarStatus.eBS_HISTORICAL_DATA);
 
                 return sb;
             }
@@ -562,10 +562,10 @@ namespace LMAX.Common
             STick rtTick = new STick();
             Utils.DateTime2JulianDate(data.TimeStamp, out rtTick.Date, out rtTick.Time);
 
-            rtTick.Price  = (double)(double)data.Data.Price;
-            rtTick.Volume = (float)(float)data.Data.Volume;
+            rtTick.Price  = (double)data.Data.Price;
+            rtTick.Volume = (float)data.Data.Volume;
             
-            rtTick.Status = 8 | (_is_rt ? 2 : 4);   
+            rtTick.Status = (int)(BarStatus.eBS_BAR_CLOSE | (_is_rt ? BarStatus.eBS_REAL_TIME_DATA : BarStatus.eBS_HISTORICAL_DATA));
             
             return rtTick;
         }
@@ -670,7 +670,7 @@ namespace LMAX.Common
         public static double AvgPrice(Com.Lmax.Api.Position.PositionEvent _pos, Instrument _instr)
         {
             if ( 0== _pos.OpenQuantity ) return 0.0;
-            return (double)(decimal)(_pos.OpenCost/_pos.OpenQuantity/_instr.BigPointValue);
+            return (double)(_pos.OpenCost/_pos.OpenQuantity/_instr.BigPointValue);
         }
         
         public delegate TValue TValueCreator<TValue>();
@@ -750,7 +750,7 @@ namespace LMAX.Common
 
         public static void DisposeTimer(System.Threading.Timer timer)
         {
-            DisposeTimer(timer, -1);
+            DisposeTimer(timer, System.Threading.Timeout.Infinite);
         }
 
 

@@ -23,13 +23,13 @@ namespace LMAX.Common
             {
                 try
                 {
-                    using ( RegistryKey authors = Registry.CurrentUser.OpenSubKey ( RegPath ) )
+                    using ( RegistryKey key = Registry.CurrentUser.OpenSubKey ( RegPath ) )
                     {
-                        if ( authors != null )
+                        if ( key != null )
                         {
-                            if ( !string.IsNullOrEmpty ( ( string ) authors.GetValue ( c_registry_key ) ) )
+                            if ( !string.IsNullOrEmpty ( ( string ) key.GetValue ( c_registry_key ) ) )
                             {
-                                return Utils.FromString<DefaultConfigVSUrl> ( ( string ) authors.GetValue ( c_registry_key ) );
+                                return Utils.FromString<DefaultConfigVSUrl> ( ( string ) key.GetValue ( c_registry_key ) );
                             }
                         }
                     }
@@ -70,11 +70,11 @@ namespace LMAX.Common
             {
                 try
                 {
-                    using ( RegistryKey authors = Registry.CurrentUser.CreateSubKey ( RegPath ) )
+                    using ( RegistryKey key = Registry.CurrentUser.CreateSubKey ( RegPath ) )
                     {
-                        if ( authors != null )
+                        if ( key != null )
                         {
-                            authors.SetValue ( c_registry_key, Utils.AsString ( this ) );
+                            key.SetValue ( c_registry_key, Utils.AsString ( this ) );
                         }
                     }
                 }

@@ -20,11 +20,11 @@ namespace LMAX.Common
         {
             try
             {
-                using( RegistryKey authors = Registry.CurrentUser.OpenSubKey ( RegPath + "\\" + _sub_key ) )
+                using( RegistryKey key = Registry.CurrentUser.OpenSubKey ( RegPath + "\\" + _sub_key ) )
                 {
-                    if ( authors != null )
+                    if ( key != null )
                     {
-                        object so = authors.GetValue ( c_registry_key );
+                        object so = key.GetValue ( c_registry_key );
                         if ( !string.IsNullOrEmpty ( so.ToString () ) )
                         {
                             return  Utils.FromString<LoginParams> ( so.ToString () );                            
@@ -45,11 +45,11 @@ namespace LMAX.Common
         {
             try
             {
-                using ( RegistryKey authors = Registry.CurrentUser.CreateSubKey ( RegPath + "\\" + _sub_key ) )
+                using ( RegistryKey key = Registry.CurrentUser.CreateSubKey ( RegPath + "\\" + _sub_key ) )
                 {
-                    if ( authors != null )
+                    if ( key != null )
                     {
-                        authors.SetValue ( c_registry_key,Utils.AsString ( _val ) );
+                        key.SetValue ( c_registry_key,Utils.AsString ( _val ) );
                     }
                 }
             }
