@@ -205,7 +205,7 @@ namespace LMAX.DataFeed
                 LogText(string.Format("Instrument {0} for transaction {1} not found", SymbolName, Id));
                 // Unknown symbol: the call throws now. After the platform has had about 100 ms of
                 // message pumping to register the full name, the transaction is reported with
-                // status 3 on the callback thread.
+                // status eCS_No_SYMBOL on the callback thread.
                 TVoidFunc _lamda = delegate
                                        {
                                            if (disposed)
@@ -234,7 +234,7 @@ namespace LMAX.DataFeed
                                            Int32 starttime;
 
                                            Utils.DateTime2JulianDate(DateTime.UtcNow, out startdate, out starttime);
-                                           m_sink.Status(Id, _mode, startdate, starttime, 3);
+                                           m_sink.Status(Id, _mode, startdate, starttime, (Int32)ConnectionStatus.eCS_No_SYMBOL);
                                        };
                 AsyncCall(_lamda);
                 throw new COMException("", 0);
@@ -249,9 +249,9 @@ namespace LMAX.DataFeed
         
        public void GetResolutions(Int32 _Mode, Int32 Datafeed, Int32 Symbol, String SymbolName, String _Description, Int32 _Category, Int32 Exchange, String ExchangeName, out Object Answer)
         {
-            // The codes 1, 2 and 4 are returned as given, in step with the resolutions accepted in
-            // IsProvide.
-            Answer = Utils.IsRTMode(_Mode) ? (Object)new UInt32[] { 1 } : (SupportHistory ? (Object)new UInt32[] { 1, 2, 4 } : null);
+            // In step with the resolutions accepted in IsProvide.
+            Answer = Utils.IsRTMode(_Mode) ? (Object)new UInt32[] { (UInt32)Resolution.ResolutionTick }
+                : (SupportHistory ? (Object)new UInt32[] { (UInt32)Resolution.ResolutionTick, (UInt32)Resolution.ResolutionMinute, (UInt32)Resolution.ResolutionDay } : null);
         }
 
         public void GetResolutionSizes(Int32 Mode, Int32 Datafeed, Int32 Symbol, String SymbolName, String _Description, Int32 Category, Int32 Resolution, Int32 Exchange, String ExchangeName, out Object Answer)
@@ -359,7 +359,7 @@ namespace LMAX.DataFeed
 
 
         /// <summary>
-        /// Provide access to the instance of DORSANIXServer.
+        /// Provide access to the instance of the LMAX server.
         /// </summary>
         public virtual ILMAXServer Service
         {
@@ -447,7 +447,7 @@ namespace LMAX.DataFeed
             SymbolInfo[] symbol_infos = FilterSymbols(Symbology.GetByAsset(Utils.Category2Asset(_category)),
                                             _mask).ConvertAll(delegate(Instrument instr)
                                                                   {
-                                                                      SymbolInfo sinfo = SymbolInfoPack.CreateSymbolInfo(
+                                                                      return SymbolInfoPack.CreateSymbolInfo(
                                                                           instr.Name,
                                                                           Utils.Asset2Category(instr.Asset),
                                                                           instr.Root,
@@ -456,7 +456,6 @@ namespace LMAX.DataFeed
                                                                           DateTime.MaxValue,
                                                                           instr.Currency,
                                                                           Utils.PriceScale2PSCode(instr.PriceScale), (Double)instr.BigPointValue, (Double)instr.MinMove);
-                                                                      return sinfo;
                                                                   }).ToArray();
 
             // An empty result is reported as status -1 with the text "No Symbols", not as an empty
@@ -863,8 +862,7 @@ namespace LMAX.DataFeed
                 {
                     lock (this)
                     {
-                        Int32[] id_array = Utils.ToArray(m_ids);
-                        return id_array;
+                        return Utils.ToArray(m_ids);
                     }
                 }
             }
@@ -981,7 +979,7 @@ namespace LMAX.DataFeed
 
                     Utils.DateTime2JulianDate(DateTime.UtcNow, out startdate, out starttime);
                     // Mode 0 here is history; the realtime transaction reports 1 in the same call.
-                    m_host.Sink.Status(_id, 0, startdate, starttime, 1);
+                    m_host.Sink.Status(_id, 0, startdate, starttime, (Int32)ConnectionStatus.eCS_ONLINE);
                     List<T> to_send;
                     lock (this)
                     {
@@ -1013,12 +1011,10 @@ namespace LMAX.DataFeed
             {
                 get
                 {
-                    Boolean canbedisposed;
                     lock (this)
                     {
-                        canbedisposed = (0 == m_ids.Count);
+                        return 0 == m_ids.Count;
                     }
-                    return canbedisposed;
                 }
             }
 
@@ -1205,7 +1201,7 @@ namespace LMAX.DataFeed
                     int starttime;
 
                     Utils.DateTime2JulianDate(DateTime.UtcNow, out startdate, out starttime);
-                    m_host.Sink.Status(_id, 1, startdate, starttime, 1);
+                    m_host.Sink.Status(_id, 1, startdate, starttime, (Int32)ConnectionStatus.eCS_ONLINE);
                     m_host.Sink.Update(_id);
                 });
                 // m_ids is not locked here, unlike the other transactions. Add, Remove and the ids
@@ -1419,8 +1415,7 @@ namespace LMAX.DataFeed
                 {
                     lock (this)
                     {
-                        Int32[] id_array = m_id.ToArray();
-                        return id_array;
+                        return m_id.ToArray();
                     }
                 }
             }
@@ -1528,12 +1523,10 @@ namespace LMAX.DataFeed
             {
                 get
                 {
-                    Boolean canbedisposed;
                     lock (this)
                     {
-                        canbedisposed = (0 == m_id.Count);
+                        return 0 == m_id.Count;
                     }
-                    return canbedisposed;
                 }
             }
 
