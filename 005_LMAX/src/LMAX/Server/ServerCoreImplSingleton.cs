@@ -141,9 +141,8 @@ namespace LMAX.Server
 
                 // Each handler is called separately so one throwing handler does not stop the
                 // rest.
-                foreach( var tmp in m_delegates_to_connectino_changed.GetInvocationList() )
+                foreach( TConnectionStateChanged itm in m_delegates_to_connectino_changed.GetInvocationList() )
                 {
-                    var itm = (TConnectionStateChanged)tmp;
                     try
                     {
                         itm(_old_state,_new_state);

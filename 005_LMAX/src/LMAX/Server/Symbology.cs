@@ -551,9 +551,8 @@ namespace LMAX.Server
                     byte[] packed_data = Packer.PackDOM(_ticks);
                     // Each sink is called separately so one that throws is logged and does not
                     // stop the others.
-                    foreach (Delegate invokation in _delegate.GetInvocationList())
+                    foreach (TOnDOM d in _delegate.GetInvocationList())
 					{
-                        TOnDOM d = (TOnDOM)invokation;
 						try
 						{
                             d(packed_data);
@@ -570,9 +569,8 @@ namespace LMAX.Server
 					// ReSharper disable UseNullPropagation
 					if (object.ReferenceEquals(_delegate, null)) { return; }
 					// ReSharper restore UseNullPropagation
-					foreach (Delegate invokation in _delegate.GetInvocationList())
+					foreach (TOnRealTime d in _delegate.GetInvocationList())
 					{
-                        TOnRealTime d = (TOnRealTime)invokation;
 						try
 						{
                             d(_ticks);
@@ -589,9 +587,8 @@ namespace LMAX.Server
                     // ReSharper disable UseNullPropagation
                     if (object.ReferenceEquals(_delegate, null)) { return; }
                     // ReSharper restore UseNullPropagation
-                    foreach (Delegate invokation in _delegate.GetInvocationList())
+                    foreach (TOnStatusLine d in _delegate.GetInvocationList())
                     {
-                        TOnStatusLine d = (TOnStatusLine)invokation;
                         try
                         {
                             d(_sl);

@@ -31,8 +31,6 @@ namespace LMAX.Server
 
         public string PlaceOrder(OrderPlaceParams _params)
         {
-           OnInstructionResponse onIntr = null;
-           OnInstructionResponse onIntr2 = null;       
            // The ID is generated before the order is recorded so the local entry and the request
            // carry the same ID.
            long _order_id = Utils.RequestIDGen;
@@ -45,15 +43,15 @@ namespace LMAX.Server
                        // already finds it.
                        m_orders.Add(_params, _order_id);
                        m_ctx.Session.PlaceLimitOrder(
-                          new LimitOrderSpecification(_order_id, _params.InstrumentID, (decimal)_params.Price, (decimal)_params.ConractsForPlace, _params.TIF),
-                          onIntr ?? (onIntr = delegate(long id) { System.Diagnostics.Trace.Assert(_order_id == id); }),
+                          new LimitOrderSpecification(_order_id, _params.InstrumentID, (decimal)_params.Price, _params.ConractsForPlace, _params.TIF),
+                          delegate(long id) { System.Diagnostics.Trace.Assert(_order_id == id); },
                           Utils.FailureCallback(string.Format("place order {0} failed", _params)));
                        break;
                    case OrderCategory.MARKET:
                        m_orders.Add(_params, _order_id);
                        m_ctx.Session.PlaceMarketOrder(
-                          new MarketOrderSpecification(_order_id, _params.InstrumentID, (decimal)_params.ConractsForPlace, _params.TIF),
-                          onIntr2 ?? (onIntr2 = delegate(long id) { System.Diagnostics.Trace.Assert(_order_id == id); }),
+                          new MarketOrderSpecification(_order_id, _params.InstrumentID, _params.ConractsForPlace, _params.TIF),
+                          delegate(long id) { System.Diagnostics.Trace.Assert(_order_id == id); },
                           Utils.FailureCallback(string.Format("place order {0} failed", _params)));
                        break;
                    default:
