@@ -585,11 +585,10 @@ namespace LMAX.TradingPlugin
         {
             lock (m_active_orders)
             {
-                var v = _ao;
-                v.MC_ID = mc_id;
-                v.BrokerID = brok_id;
-                m_active_orders[mc_id] = v;
-                m_stop_emulator.push_stop_order(v);  
+                _ao.MC_ID = mc_id;
+                _ao.BrokerID = brok_id;
+                m_active_orders[mc_id] = _ao;
+                m_stop_emulator.push_stop_order(_ao);
             }            
         }
         public SActiveOrder ActiveOrder(int mc_id)
@@ -606,12 +605,11 @@ namespace LMAX.TradingPlugin
         {
             lock (m_active_orders)
             {
-                var v = _ao;
-                v.MC_ID = OrderUtils.Get_NextMC_ID();
-                v.BrokerID = brok_id;
-                m_active_orders[v.MC_ID] = v;
-                m_stop_emulator.push_stop_order(v); 
-                return v.MC_ID;
+                _ao.MC_ID = OrderUtils.Get_NextMC_ID();
+                _ao.BrokerID = brok_id;
+                m_active_orders[_ao.MC_ID] = _ao;
+                m_stop_emulator.push_stop_order(_ao);
+                return _ao.MC_ID;
             }            
         }
     
@@ -725,9 +723,8 @@ namespace LMAX.TradingPlugin
         {
             lock (m_active_orders)
             {
-                var v = _ao;
-                v.State = MTPA_OrdrsStatus.MTPA_OrdrsStatusModified;
-                m_active_orders[id] = v;
+                _ao.State = MTPA_OrdrsStatus.MTPA_OrdrsStatusModified;
+                m_active_orders[id] = _ao;
             }
         }
         

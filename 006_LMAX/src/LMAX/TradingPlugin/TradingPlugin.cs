@@ -277,7 +277,7 @@ namespace LMAX.TradingPlugin
             m_Orders.ReplaceAO(mc_id, ao);
         }
 
-        private void NotifyOrderImpl1(SActiveOrder ao)
+        private void NotifyActiveOrderImpl(SActiveOrder ao)
         {
             if (ao == null)
             {
@@ -322,7 +322,7 @@ namespace LMAX.TradingPlugin
                 {
                     was_changed = false;
                     ao = m_Orders.ActiveOrder(OrderID);
-                    NotifyOrderImpl1(ao);
+                    NotifyActiveOrderImpl(ao);
                 }
             }
             catch (Exception e)
@@ -372,8 +372,7 @@ namespace LMAX.TradingPlugin
                     return mc_sideid;
                 }
                 var order_id = Trading.PlaceOrder(op_params);
-                var mc_id = m_Orders.OnNewActiveOrder(order_id, ao);
-                return mc_id;
+                return m_Orders.OnNewActiveOrder(order_id, ao);
             }
             catch (Exception e)
             {
@@ -731,9 +730,8 @@ namespace LMAX.TradingPlugin
 
         public void OnRealTimeImpl(params RTTick[] data)
         {
-            foreach (var item in data)
+            foreach (var tick in data)
             {
-                var tick = item;
                 if (null != m_adviser)
                 {
                     m_adviser.OnRealTime(BrokerSymbol(tick.InstrumentID), SymbolUtils.MCTickType(tick.Data.Field), tick.Data.Price);
@@ -757,8 +755,7 @@ namespace LMAX.TradingPlugin
             }
             // Only mid prices are requested, and subscribe and unsubscribe build the same request
             // for a symbol.
-            var request = new RTDataRequest(instrument, FieldType.MidPrice);
-            return request;
+            return new RTDataRequest(instrument, FieldType.MidPrice);
         }
 
         private void UnsubscribeFromRTAll()
