@@ -774,7 +774,7 @@ namespace PRILEDEX
         //     1 on success, 0 on failure.
         public int Subscribe(string strContract, bool bDepth)
         {
-            int ret = (int)RES_FAIL;
+            int ret = RES_FAIL;
 
             Contract contract = null;
             ret = GetContractByString(strContract, ref contract);
@@ -837,7 +837,7 @@ namespace PRILEDEX
         //     1 on success, 0 on failure.
         public int Unsubscribe(string strContract)
         {
-            int ret = (int)RES_FAIL;
+            int ret = RES_FAIL;
 
             Contract contract = null;
             ret = GetContractByString(strContract, ref contract);
@@ -956,7 +956,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECFutureContract);
 
-            int ret = (int)(RequestFutureContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = (RequestFutureContracts(strSymbol) ? RES_OK : RES_FAIL);
 
             return ret;
         }
@@ -974,7 +974,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECOptionContract);
 
-            int ret = (int)(RequestOptionContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = (RequestOptionContracts(strSymbol) ? RES_OK : RES_FAIL);
 
             return ret;
         }
@@ -992,7 +992,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECForexContract);
 
-            int ret = (int)(RequestForexContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = (RequestForexContracts(strSymbol) ? RES_OK : RES_FAIL);
 
             return ret;
         }
@@ -1010,7 +1010,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECEquityContract);
 
-            int ret = (int)(RequestEquityContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = (RequestEquityContracts(strSymbol) ? RES_OK : RES_FAIL);
 
             return ret;
         }
@@ -1028,7 +1028,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECIndexContract);
 
-            int ret = (int)(RequestIndexContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = (RequestIndexContracts(strSymbol) ? RES_OK : RES_FAIL);
 
             return ret;
         }
@@ -1187,7 +1187,7 @@ namespace PRILEDEX
                     bOptListRequested = true;
                 }
             }
-            int res = (int)(null == oecFutureContractList[strContract] && null == oecForexContractList[strContract] &&
+            int res = (null == oecFutureContractList[strContract] && null == oecForexContractList[strContract] &&
                             null == oecEquityContractList[strContract] && null == oecIndexContractList[strContract] &&
                             null == oecOptionContractList[strContract] ? RES_FAIL : RES_OK);
 
@@ -1223,19 +1223,19 @@ namespace PRILEDEX
                 switch (ContractData.m_Type)
                 {
                     case OECContractType.OECFutureContract:
-                        res = (int)(RequestFutureContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = (RequestFutureContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
                         break;
                     case OECContractType.OECOptionContract:
-                        res = (int)(RequestOptionContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = (RequestOptionContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
                         break;
                     case OECContractType.OECForexContract:
-                        res = (int)(RequestForexContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = (RequestForexContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
                         break;
                     case OECContractType.OECEquityContract:
-                        res = (int)(RequestEquityContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = (RequestEquityContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
                         break;
                     case OECContractType.OECIndexContract:
-                        res = (int)(RequestIndexContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = (RequestIndexContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
                         break;
                 }
             }
@@ -1336,7 +1336,7 @@ namespace PRILEDEX
 
                 OrderParts invalidParts = draft.GetInvalidParts();
 
-                res = (int)(invalidParts == OrderParts.None ? RES_OK : RES_FAIL);
+                res = (invalidParts == OrderParts.None ? RES_OK : RES_FAIL);
             }
             return res;
         }
@@ -1365,7 +1365,7 @@ namespace PRILEDEX
 
                 OrderParts invalidParts = draft.GetInvalidParts();
 
-                res = (int)(invalidParts == OrderParts.None ? RES_OK : RES_FAIL);
+                res = (invalidParts == OrderParts.None ? RES_OK : RES_FAIL);
             }
             return res;
         }
@@ -1552,7 +1552,7 @@ namespace PRILEDEX
         {
             OECOrderStateEvent re = new OECOrderStateEvent();
             re.m_BaseData.m_IntOrderID = OrderParams.m_IntOrderID;
-            re.m_BaseData.m_BrokerOrderID = -1;
+            re.m_BaseData.m_BrokerOrderID = INVALID_ORDER_ID;
             re.m_BaseData.m_Contract = strContract;
             re.m_BaseData.m_FilledQuantity = 0;
             re.m_BaseData.m_TotalQuantity = OrderParams.m_Quantity;
@@ -1573,7 +1573,7 @@ namespace PRILEDEX
             int res = RES_FAIL;
 
             OECOrderParams UseOrderParams = new OECOrderParams();
-            UseOrderParams.m_IntOrderID = -1;
+            UseOrderParams.m_IntOrderID = INVALID_ORDER_ID;
             if (1 == OrderCollParams.m_Params.Length)
             {
                 UseOrderParams = OrderCollParams.m_Params[0];
@@ -1587,11 +1587,11 @@ namespace PRILEDEX
                         UseOrderParams = OrderCollParams.m_Params[i];
                         if (ConvertOrderParams(strContract, ref UseOrderParams))
                             break;
-                        UseOrderParams.m_IntOrderID = -1;
+                        UseOrderParams.m_IntOrderID = INVALID_ORDER_ID;
                     }
                 }
 
-                if (-1 == UseOrderParams.m_IntOrderID)
+                if (INVALID_ORDER_ID == UseOrderParams.m_IntOrderID)
                 {
                     for (int i = 0; i < OrderCollParams.m_Params.Length; ++i)
                     {
@@ -1600,13 +1600,13 @@ namespace PRILEDEX
                             UseOrderParams = OrderCollParams.m_Params[i];
                             if (ConvertOrderParams(strContract, ref UseOrderParams))
                                 break;
-                            UseOrderParams.m_IntOrderID = -1;
+                            UseOrderParams.m_IntOrderID = INVALID_ORDER_ID;
                         }
                     }
                 }
             }
 
-            if (-1 != UseOrderParams.m_IntOrderID)
+            if (INVALID_ORDER_ID != UseOrderParams.m_IntOrderID)
             {
                 for (int i = 0; i < OrderCollParams.m_Params.Length; ++i)
                     if (UseOrderParams.m_IntOrderID != OrderCollParams.m_Params[i].m_IntOrderID)
@@ -1619,12 +1619,12 @@ namespace PRILEDEX
             OECOrderParams ChosenBuyOrderParams = new OECOrderParams();
             OECOrderParams ChosenSellOrderParams = new OECOrderParams();
 
-            ChosenBuyOrderParams.m_IntOrderID = ChosenSellOrderParams.m_IntOrderID = -1;
+            ChosenBuyOrderParams.m_IntOrderID = ChosenSellOrderParams.m_IntOrderID = INVALID_ORDER_ID;
             ChosenBuyOrderParams.m_Price1 = ChosenSellOrderParams.m_Price1 = INVALID_PRICE;
             ChosenBuyOrderParams.m_bEntry = ChosenSellOrderParams.m_bEntry = true;
 
-            int ChosenBuyIndex = -1;
-            int ChosenSellIndex = -1;
+            int ChosenBuyIndex = INVALID_INDEX_ID;
+            int ChosenSellIndex = INVALID_INDEX_ID;
 
             OECRTData CurPrice = new OECRTData();
             CurPrice.m_Ask = CurPrice.m_Bid = INVALID_PRICE;
@@ -1655,14 +1655,14 @@ namespace PRILEDEX
                 }
             }
 
-            if ((-1 != ChosenBuyIndex) && (-1 != ChosenSellIndex) && (ChosenSellOrderParams.m_Type != ChosenBuyOrderParams.m_Type)
+            if ((INVALID_INDEX_ID != ChosenBuyIndex) && (INVALID_INDEX_ID != ChosenSellIndex) && (ChosenSellOrderParams.m_Type != ChosenBuyOrderParams.m_Type)
                 && (ChosenSellOrderParams.m_bBuy != ChosenBuyOrderParams.m_bBuy))
             {
                 // Entry order must be send first, exit order will be STOP type
                 if (ChosenSellOrderParams.m_bEntry)
-                    ChosenSellIndex = -1;
+                    ChosenSellIndex = INVALID_INDEX_ID;
                 else if (ChosenBuyOrderParams.m_bEntry)
-                    ChosenBuyIndex = -1;
+                    ChosenBuyIndex = INVALID_INDEX_ID;
             }
             for (int i = 0; i < OrderCollParams.m_Params.Length; ++i)
             {
@@ -1670,13 +1670,13 @@ namespace PRILEDEX
                     this.SendCanceledStatus(strContract, OrderCollParams.m_Params[i]);
             }
 
-            if (-1 == ChosenBuyIndex && -1 != ChosenSellIndex)
+            if (INVALID_INDEX_ID == ChosenBuyIndex && INVALID_INDEX_ID != ChosenSellIndex)
             {
                 // Buy(Entry), Sell(Exit)
                 res = this.PlaceOrder(strContract, ChosenSellOrderParams);
                 return res;
             }
-            else if (-1 == ChosenSellIndex && -1 != ChosenBuyIndex)
+            else if (INVALID_INDEX_ID == ChosenSellIndex && INVALID_INDEX_ID != ChosenBuyIndex)
             {
                 // Sell(Entry), Buy(Exit)
                 res = this.PlaceOrder(strContract, ChosenBuyOrderParams);
@@ -2145,7 +2145,7 @@ namespace PRILEDEX
 
         public int IsRemoteHostingEnabled()
         {
-            return (int)(this.bFirstClient == true ? RES_FAIL : RES_OK);
+            return (this.bFirstClient == true ? RES_FAIL : RES_OK);
         }
 
         private void OnRemotingClosed()
@@ -2163,7 +2163,7 @@ namespace PRILEDEX
 
             try
             {
-                if (1 == IsRemoteHostingEnabled() && !this.oecClient1.RemoteHostingEnabled)
+                if (RES_OK == IsRemoteHostingEnabled() && !this.oecClient1.RemoteHostingEnabled)
                 {
                     OnRemotingClosed();
                     return 1;
@@ -2186,7 +2186,7 @@ namespace PRILEDEX
             if (this.oecClient1 == null)
                 return RES_FAIL;
             if (1 == IsConnectionClosed())
-                return 0;
+                return RES_FAIL;
 
             if (!this.oecClient1.CompleteConnected)
                 return RES_FAIL;
@@ -2234,8 +2234,7 @@ namespace PRILEDEX
             if (point < 0)
                 return 0;
 
-            int ndigits = tick.Length - point - 1;
-            return ndigits;
+            return tick.Length - point - 1;
         }
 
         private double _Round(double n, int nd)
@@ -2246,8 +2245,7 @@ namespace PRILEDEX
 
         private double GetPrice(double price, int num_digs)
         {
-            double dres = _Round(price, num_digs);
-            return dres;
+            return _Round(price, num_digs);
         }
 
         private void GetRTData(ref Contract Contract, ref OECRTData RTData)
@@ -2294,10 +2292,10 @@ namespace PRILEDEX
                 return;
 
             S_DOMRow[] Rows = new S_DOMRow[row_num];
-            double ask = -1;
+            double ask = NO_PRICE;
             if (Contract.DOM.AskLevels.Length > 0)
                 ask = GetPrice(Contract.DOM.AskLevels[0], ndigits);
-            double bid = -1;
+            double bid = NO_PRICE;
             if (Contract.DOM.BidLevels.Length > 0)
                 bid = GetPrice(Contract.DOM.BidLevels[0], ndigits);
 
@@ -2309,7 +2307,7 @@ namespace PRILEDEX
                 {
                     this.ResetDOMRow(ref Rows[i]);
                     Rows[i].Id = i;
-                    Rows[i].Flags = 64 /*Operation | Id*/;
+                    Rows[i].Flags = (int)E_DOMFlag.DOMRowID;
                 }
 
                 bool ask_pos = false;
@@ -2318,7 +2316,7 @@ namespace PRILEDEX
                 if (ask_i < Contract.DOM.AskLevels.Length)
                 {
                     Rows[i].Ask = ask;
-                    Rows[i].Flags |= 1 /*Ask*/;
+                    Rows[i].Flags |= (int)E_DOMFlag.DOMAsk;
 
                     if (GetPrice(Contract.DOM.AskLevels[ask_i], ndigits) == ask)
                     {
@@ -2327,7 +2325,7 @@ namespace PRILEDEX
                             Rows[i].MarketMaker = Contract.DOM.AskExchanges[ask_i];
 
                         Rows[i].AskTime = Contract.DOM.LastUpdate;
-                        Rows[i].Flags |= 2 + 4 /*AskSize | AskTime*/;
+                        Rows[i].Flags |= (int)(E_DOMFlag.DOMAskSize | E_DOMFlag.DOMAskTime);
 
                         ask_i++;
                         ask_pos = true;
@@ -2336,7 +2334,7 @@ namespace PRILEDEX
                 if (bid_i < Contract.DOM.BidLevels.Length)
                 {
                     Rows[i].Bid = bid;
-                    Rows[i].Flags |= 8 /*Bid*/;
+                    Rows[i].Flags |= (int)E_DOMFlag.DOMBid;
 
                     if (GetPrice(Contract.DOM.BidLevels[bid_i], ndigits) == bid)
                     {
@@ -2345,7 +2343,7 @@ namespace PRILEDEX
                             Rows[i].MarketMaker = Contract.DOM.BidExchanges[bid_i];
 
                         Rows[i].BidTime = Contract.DOM.LastUpdate;
-                        Rows[i].Flags |= 16 + 32 /*BidSize | BidTime*/;
+                        Rows[i].Flags |= (int)(E_DOMFlag.DOMBidSize | E_DOMFlag.DOMBidTime);
 
                         bid_i++;
                         bid_pos = true;
@@ -2357,17 +2355,17 @@ namespace PRILEDEX
                 {
                     Rows[i].BestAsk = GetPrice(RTData.m_Ask, ndigits);
                     if (Rows[i].BestAsk > 0)
-                        Rows[i].Flags |= 128; /*BestAsk*/
+                        Rows[i].Flags |= (int)E_DOMFlag.DOMBestAsk;
                     Rows[i].BestBid = GetPrice(RTData.m_Bid, ndigits);
                     if (Rows[i].BestBid > 0)
-                        Rows[i].Flags |= 256 /*BestBid*/;
+                        Rows[i].Flags |= (int)E_DOMFlag.DOMBestBid;
                     Rows[i].Last = GetPrice(RTData.m_Last, ndigits);
                     if (Rows[i].Last > 0)
-                        Rows[i].Flags |= 512 /*Last*/;
+                        Rows[i].Flags |= (int)E_DOMFlag.DOMLast;
                     if (bTotalVolChanged)
                     {
                         Rows[i].LastSize = RTData.m_LastVol;
-                        Rows[i].Flags |= 1024; /*LastSize*/
+                        Rows[i].Flags |= (int)E_DOMFlag.DOMLastSize;
                     }
                 }
 
@@ -2562,7 +2560,7 @@ namespace PRILEDEX
 
                 if (m_WaitRTSubscribes.ContainsKey(c.ToString()))
                 {
-                    if (1 == Subscribe(c.ToString(), DOMContr.ContainsKey(c.ToString())))
+                    if (RES_OK == Subscribe(c.ToString(), DOMContr.ContainsKey(c.ToString())))
                         m_WaitRTSubscribes.Remove(c.ToString());
                 }
             }
@@ -2695,7 +2693,7 @@ namespace PRILEDEX
                     OrdBaseData.m_Price = Ver.Price;
                     OrdBaseData.m_Price2 = Ver.Price2;
                 }
-                OrdBaseData.m_Flags = (OECOrderTIF)(int)(long)Order.Flags;
+                OrdBaseData.m_Flags = (OECOrderTIF)Order.Flags;
 
                 bRes = true;
             }
@@ -2745,7 +2743,7 @@ namespace PRILEDEX
                 OrdBaseData.m_Price = Ver.Price;
                 OrdBaseData.m_Price2 = Ver.Price2;
             }
-            OrdBaseData.m_Flags = (OECOrderTIF)(int)(long)Order.Flags;
+            OrdBaseData.m_Flags = (OECOrderTIF)Order.Flags;
 
             PRILEDEXClass.IntOrderIDList[Order] = new PRILEDEXClass.CIntOrderInfo(OrdBaseData.m_IntOrderID);
             PRILEDEXClass.IntOrderList[OrdBaseData.m_IntOrderID] = Order;
