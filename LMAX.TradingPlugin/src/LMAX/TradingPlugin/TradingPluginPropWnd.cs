@@ -41,7 +41,7 @@ namespace LMAX.TradingPlugin
                 if (DialogResult.OK == dlg.ShowDialog(Control.FromHandle(new IntPtr((long)ParentHWND))))
                 {
                     Host.ConnectionParams = Utils.AsString(dlg.Params);
-                    // Compares by reference unless LoginParams defines its own equality operator.
+                    // LoginParams compares by value, so unchanged settings report no change.
                     return m_params != dlg.Params;
                 }
                 throw new System.Runtime.InteropServices.COMException(string.Empty, 1);
