@@ -956,7 +956,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECFutureContract);
 
-            int ret = (RequestFutureContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = RequestFutureContracts(strSymbol) ? RES_OK : RES_FAIL;
 
             return ret;
         }
@@ -974,7 +974,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECOptionContract);
 
-            int ret = (RequestOptionContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = RequestOptionContracts(strSymbol) ? RES_OK : RES_FAIL;
 
             return ret;
         }
@@ -992,7 +992,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECForexContract);
 
-            int ret = (RequestForexContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = RequestForexContracts(strSymbol) ? RES_OK : RES_FAIL;
 
             return ret;
         }
@@ -1010,7 +1010,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECEquityContract);
 
-            int ret = (RequestEquityContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = RequestEquityContracts(strSymbol) ? RES_OK : RES_FAIL;
 
             return ret;
         }
@@ -1028,7 +1028,7 @@ namespace PRILEDEX
         {
             UpdateContractData(OECContractType.OECIndexContract);
 
-            int ret = (RequestIndexContracts(strSymbol) ? RES_OK : RES_FAIL);
+            int ret = RequestIndexContracts(strSymbol) ? RES_OK : RES_FAIL;
 
             return ret;
         }
@@ -1223,19 +1223,19 @@ namespace PRILEDEX
                 switch (ContractData.m_Type)
                 {
                     case OECContractType.OECFutureContract:
-                        res = (RequestFutureContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = RequestFutureContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL;
                         break;
                     case OECContractType.OECOptionContract:
-                        res = (RequestOptionContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = RequestOptionContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL;
                         break;
                     case OECContractType.OECForexContract:
-                        res = (RequestForexContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = RequestForexContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL;
                         break;
                     case OECContractType.OECEquityContract:
-                        res = (RequestEquityContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = RequestEquityContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL;
                         break;
                     case OECContractType.OECIndexContract:
-                        res = (RequestIndexContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL);
+                        res = RequestIndexContracts(ContractData.m_Symbol) ? RES_OK : RES_FAIL;
                         break;
                 }
             }
@@ -1336,7 +1336,7 @@ namespace PRILEDEX
 
                 OrderParts invalidParts = draft.GetInvalidParts();
 
-                res = (invalidParts == OrderParts.None ? RES_OK : RES_FAIL);
+                res = invalidParts == OrderParts.None ? RES_OK : RES_FAIL;
             }
             return res;
         }
@@ -1365,7 +1365,7 @@ namespace PRILEDEX
 
                 OrderParts invalidParts = draft.GetInvalidParts();
 
-                res = (invalidParts == OrderParts.None ? RES_OK : RES_FAIL);
+                res = invalidParts == OrderParts.None ? RES_OK : RES_FAIL;
             }
             return res;
         }
@@ -2145,7 +2145,7 @@ namespace PRILEDEX
 
         public int IsRemoteHostingEnabled()
         {
-            return (this.bFirstClient == true ? RES_FAIL : RES_OK);
+            return this.bFirstClient == true ? RES_FAIL : RES_OK;
         }
 
         private void OnRemotingClosed()
