@@ -605,11 +605,9 @@ namespace LMAX.TradingPlugin
         {
             lock (m_active_orders)
             {
-                _ao.MC_ID = OrderUtils.Get_NextMC_ID();
-                _ao.BrokerID = brok_id;
-                m_active_orders[_ao.MC_ID] = _ao;
-                m_stop_emulator.push_stop_order(_ao);
-                return _ao.MC_ID;
+                int mc_id = OrderUtils.Get_NextMC_ID();
+                OnNewActiveOrder(mc_id, brok_id, _ao);
+                return mc_id;
             }            
         }
     
